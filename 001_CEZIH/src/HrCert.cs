@@ -3,9 +3,60 @@ namespace HCAgentCom
     using System;
     using System.Security.Cryptography.Pkcs;
     using System.Security.Cryptography.X509Certificates;
+    using static global::HCAgentCom.HCAgentCom;
 
     public class GlobalFunctions
     {
+        private const int LOGON32_LOGON_INTERACTIVE = 2;
+        private const int LOGON32_PROVIDER_DEFAULT = 0;
+
+        [System.Runtime.InteropServices.DllImport("advapi32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
+        private static extern bool LogonUser(string lpszUsername, string lpszDomain, string lpszPassword, int dwLogonType, int dwLogonProvider, out System.IntPtr phToken);
+
+        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle(System.IntPtr handle);
+
+        [System.ThreadStatic]
+        private static System.Security.Principal.WindowsImpersonationContext impersonationContext;
+
+        /// <summary>
+        /// Impersonacija korisničkog računa (postavke web servisa ImpersonateUser, ImpersonateDomain, ImpersonatePassword)
+        /// kojim se spaja na MS SQL Server. Gdje impersonacija nije potrebna, nema što impersonirati.
+        /// </summary>
+        public static bool ImpersonateValidUser()
+        {
+            if (!HCWebService.HCWebService.ImpersonationNeeded()) return true;
+            System.IntPtr token = System.IntPtr.Zero;
+            try
+            {
+                UndoImpersonation();
+                System.Collections.Specialized.NameValueCollection settings = System.Configuration.ConfigurationManager.AppSettings;
+                if (!LogonUser(settings["ImpersonateUser"], settings["ImpersonateDomain"], settings["ImpersonatePassword"], LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, out token))
+                {
+                    IntegrationComponent.log.Info("LogonUser: " + System.Runtime.InteropServices.Marshal.GetLastWin32Error());
+                    return false;
+                }
+                impersonationContext = System.Security.Principal.WindowsIdentity.Impersonate(token);
+            }
+            catch (Exception ex)
+            {
+                IntegrationComponent.log.Fatal(ex.Message, ex);
+                return false;
+            }
+            finally
+            {
+                if (token != System.IntPtr.Zero) CloseHandle(token);
+            }
+            return true;
+        }
+
+        public static void UndoImpersonation()
+        {
+            if (impersonationContext == null) return;
+            impersonationContext.Undo();
+            impersonationContext = null;
+        }
+
         /// <summary>
         /// Konverzija teksta velikih i malih slova sa Č, Ć, Đ, Š i Ž
         /// </summary>

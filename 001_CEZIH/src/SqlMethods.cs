@@ -4,6 +4,8 @@ using System.Globalization;
 using System.Net;
 using System.Xml;
 using com.calvalin.healthcare;
+using HCWebService;
+using static HCAgentCom.HCAgentCom;
 
 namespace HCAgentCom
 {
@@ -2430,7 +2432,7 @@ namespace HCAgentCom
 								dbCommand.Parameters.Add("@AddInsNo", System.Data.SqlDbType.NVarChar).Value = "";
 							}
 
-							if (prescription.overseerType == OverseerType.SpecijalistickaSkrb)
+							if (prescription.overseerType == OverseerType.SPECIALIST)
 							{
 								dbCommand.Parameters.Add("@OverseerType", System.Data.SqlDbType.NVarChar).Value = prescription.overseerType.ToString();
 								dbCommand.Parameters.Add("@SpecialistCode", System.Data.SqlDbType.NVarChar).Value = prescription.OverseerId;

@@ -20,6 +20,7 @@ using System.IO;
 
 using log4net;
 using log4net.Config;
+using HCAgentCom;
 
 namespace HCWebService
 {
@@ -41,6 +42,7 @@ namespace HCWebService
         public static string _dbConnStr = string.Empty;
         public static bool ImpersonationNeeded()
         {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return false;
             if (Environment.OSVersion.Version.Major <= 5) return false;
             if (Environment.OSVersion.Version.Major >= 6) return true;
             log.Info("Windows version: " + Environment.OSVersion.Version.Major);
@@ -2320,7 +2322,7 @@ namespace HCWebService
         public bool DisconnectVPN(out string error)
         {
             error = string.Empty;
-            if (VPN.DisconnectVPN(out error)) return false;
+            if (!VPN.DisconnectVPN(out error)) return false;
             return true; 
         }
         [WebMethod]

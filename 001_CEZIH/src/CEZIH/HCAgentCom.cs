@@ -17,7 +17,8 @@ using com.calvalin.healthcare;
 using com.calvalin.healthcare.security;
 using System.Net.Security;
 
-using HCAgentCom.hzzoWebReference;
+using HCWebService;
+using HCWebService.hzzoWebService;
 
 namespace HCAgentCom
 {
@@ -583,7 +584,7 @@ namespace HCAgentCom
 					LogXml.Log(doc, xmlFile);
 
 					//Check AckTypeCode and error text (kod problema sa zaporkom korisnika)
-					if ((iLoginResult.AckCode != AckTypeCode.AA) || (!iLoginResult.LoginResultPayload.Contains("Odobreno")))
+					if ((iLoginResult.AckCode != AckTypeCode.atcAppAck) || (!iLoginResult.LoginResultPayload.Contains("Odobreno")))
 					{
 						error = "Greška:Nije dobivena dozvola za rad. Korisnik privremeno nema pravo pristupa sustavu CEZIH.";
 						log.Info("HCLogin: " + error + "AckCode: " + iLoginResult.AckCode);
@@ -677,11 +678,11 @@ namespace HCAgentCom
 
 				log.Fatal(code + ": " +  reason);
 
-				if (code == HCAgentAlarmCode.LOGOUT)
+				if (code == HCAgentAlarmCode.hcaLogout)
 				{
 					log.Info("LOGDOUT");
 				}
-				else if (code == HCAgentAlarmCode.COMMUNICATION_PROBLEM)
+				else if (code == HCAgentAlarmCode.hcaProblem)
 				{
 					log.Info("COMMUNICATION_PROBLEM");
 				}
@@ -1545,7 +1546,7 @@ namespace HCAgentCom
 
 					// Ako je request rezultirao sa false  - i javi grešku
 					//-------------------------
-					if (iResult.AckCode != AckTypeCode.AA)
+					if (iResult.AckCode != AckTypeCode.atcAppAck)
 					{
 						string ErrorText = string.Empty;
 						if (iResult.Text != null)
@@ -1896,7 +1897,7 @@ namespace HCAgentCom
 						return;
 					}
 
-					if (iResult.AckCode != AckTypeCode.AA)
+					if (iResult.AckCode != AckTypeCode.atcAppAck)
 					{
 						pParams.error = "Greška:Odjavljeni ste sa sustava CEZIH.\nPonovo se prijavite na sustav CEZIH.";
 						pParams.retVal = ReturnValue.ERROR_INFO;
@@ -2255,7 +2256,7 @@ namespace HCAgentCom
 
 					// 1:OK, 255: ERROR
 					int messageResult = 1;
-					if ((iResult.AckCode != AckTypeCode.AA) || (iResult.Text != null))
+					if ((iResult.AckCode != AckTypeCode.atcAppAck) || (iResult.Text != null))
 					{
 						 messageResult = 255;
 					}
@@ -2537,7 +2538,7 @@ namespace HCAgentCom
 
 					// 1:OK, 255: ERROR
 					int messageResult = 1;
-					if ((iResult.AckCode != AckTypeCode.AA) || (iResult.Text != null) || (ErrorText != string.Empty))
+					if ((iResult.AckCode != AckTypeCode.atcAppAck) || (iResult.Text != null) || (ErrorText != string.Empty))
 					{
 						messageResult = 255;
 					}
@@ -2955,7 +2956,7 @@ namespace HCAgentCom
 						return false;
 					}
 
-					if (!VPN.VpnConnected(out error))
+					if (!VPN.VPNConnected(out error))
 					{
 						return false;
 					}
@@ -3238,14 +3239,14 @@ namespace HCAgentCom
 					return false;
 				}
 
-				return VPN.ConnectVPN(vpnConnection);
+				return VPN.ConnectVPN(vpnConnection, out error);
 			}
 
 			//----------
 			public bool VPNConnected()
 			{
 				string vpnConnection = string.Empty;
-				return VPN.VpnConnected(out vpnConnection);
+				return VPN.VPNConnected(out vpnConnection);
 			}
 			//------------
 			public bool CreateVPNConnection(out string error)

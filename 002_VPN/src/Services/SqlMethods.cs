@@ -1,4 +1,5 @@
 using log4net;
+using HCAgentCom;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -7,6 +7,7 @@ using com.calvalin.security;
 using System.Security.Cryptography.X509Certificates;
 using System.Diagnostics;
 using System.Linq;
+using HCAgentCom;
 
 
 namespace HCWebService

@@ -14,7 +14,7 @@ namespace HCWebService
                     string error=string.Empty;
                     try
                     {
-                        if (!SqlMethods.GetLogXMLMessage(HCWebService._dbConnStr, out error)) return (error);
+                        if (!SqlMethods.GetLogXMLMessage(HCWebService._dbConnStr != string.Empty ? HCWebService._dbConnStr : HCAgentCom.HCAgentCom.IntegrationComponent._dbConnStr, out error)) return (error);
 
                         if (!Directory.Exists(_logPath))
                             Directory.CreateDirectory(_logPath);
