@@ -1,0 +1,63 @@
+#!/usr/bin/env bash
+# Starts the web service with its stand-ins, from a clean checkout: installs the Debian packages, builds, starts PostgreSQL with
+# the pharmacy database, pcscd with the virtual readers and the card stand-in, installs the Cisco VPN Client stand-in, and serves
+# the web service (/) and the HZZO stand-in (/osiginfo-2) through fastcgi-mono-server4 and nginx on 127.0.0.1.
+# Settings: HC_PORT (8080), CARD_PIN (the card's PIN, 1234), CEZIH_DATA (CEZIH's data for the HCAgent stand-in, run/cezih).
+# scripts/stop.sh stops it.
+set -euo pipefail
+root=$(cd "$(dirname "$0")/.." && pwd)
+run=$root/run
+port=${HC_PORT:-8080}
+export CEZIH_DATA=${CEZIH_DATA:-$run/cezih}
+mkdir -p "$run/nginx" "$CEZIH_DATA"
+
+need=()
+for p in mono-complete mono-fastcgi-server4 nginx-light postgresql pcscd libpcsclite1 vsmartcard-vpcd; do
+	dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
+done
+if [ ${#need[@]} -gt 0 ]; then
+	apt-get update -qq
+	DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
+fi
+
+dotnet build "$root/HCWebService.csproj" -nologo -v q
+dotnet build "$root/stubs/VirtualCard/VirtualCard.csproj" -nologo -v q -o "$run/card" >/dev/null
+
+bash "$root/stubs/SqlServer/start.sh"
+bash "$root/stubs/CiscoVpnClient/install.sh"
+
+# the smart-card reader and the card in "Virtual PCD 00 00"
+pgrep -x pcscd >/dev/null || { setsid pcscd --foreground >"$run/pcscd.log" 2>&1 & }
+pkill -f "$run/card/VirtualCard.exe" || true
+setsid mono "$run/card/VirtualCard.exe" "${CARD_PIN:-1234}" 35963 >"$run/card.log" 2>&1 &
+for i in $(seq 30); do grep -q "u čitaču" "$run/card.log" && break; sleep 1; done
+
+# the host
+pkill -f "fastcgi-mono-server4.*$root/web" || true
+[ -f "$run/nginx/nginx.pid" ] && kill "$(cat "$run/nginx/nginx.pid")" 2>/dev/null || true
+MONO_IOMAP=all setsid fastcgi-mono-server4 /applications=/:"$root/web",/osiginfo-2:"$root/stubs/hzzo" \
+	/socket=tcp:127.0.0.1:$((port + 1)) >"$run/fastcgi.log" 2>&1 &
+cat >"$run/nginx/nginx.conf" <<CONF
+pid $run/nginx/nginx.pid;
+error_log $run/nginx/error.log;
+events {}
+http {
+	access_log $run/nginx/access.log;
+	client_body_temp_path $run/nginx;
+	fastcgi_temp_path $run/nginx;
+	server {
+		listen 127.0.0.1:$port;
+		root $root/web;
+		location / {
+			fastcgi_pass 127.0.0.1:$((port + 1));
+			include /etc/nginx/fastcgi_params;
+			fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+			fastcgi_param PATH_INFO "";
+		}
+	}
+}
+CONF
+nginx -c "$run/nginx/nginx.conf"
+for i in $(seq 60); do curl -fs "http://127.0.0.1:$port/HCWebService.asmx?wsdl" >/dev/null && break; sleep 1; done
+echo "HCWebService: http://127.0.0.1:$port/HCWebService.asmx"
+echo "HZZO osiginfo stand-in: http://127.0.0.1:$port/osiginfo-2/osiginfo.asmx"
