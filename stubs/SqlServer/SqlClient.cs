@@ -3,6 +3,7 @@
 // HCWebService.dll, where it takes their place (warning CS0436 is silenced for it).
 // - The connection string keeps SQL Server's keywords (Data Source=host[,port], Initial Catalog, User Id, Password).
 // - A stored-procedure command calls the PostgreSQL function of the same name with its parameters by name.
+// - T-SQL in the text (ISNULL, TOP n, [name]) becomes PostgreSQL's (COALESCE, LIMIT n, "name").
 // - Parameters go untyped, so PostgreSQL converts them where it compares or stores them, as SQL Server does;
 //   the readers' getters convert the column's value (tinyint with GetByte, money with GetSqlMoney).
 using System;
@@ -119,8 +120,8 @@ namespace System.Data.SqlClient
 			if (CommandType == CommandType.StoredProcedure)
 				command.CommandText = "SELECT * FROM " + _commandText + "(" + string.Join(", ", arguments) + ")";
 			else
-				command.CommandText = Regex.Replace(Regex.Replace(_commandText, @"\[(\w+)\]", "\"$1\""), @"^\s*SELECT\s+TOP\s+(\d+)(.*)$", "SELECT$2 LIMIT $1",
-					RegexOptions.IgnoreCase | RegexOptions.Singleline);
+				command.CommandText = Regex.Replace(Regex.Replace(Regex.Replace(_commandText, @"\bISNULL\s*\(", "COALESCE(", RegexOptions.IgnoreCase),
+					@"\[(\w+)\]", "\"$1\""), @"^\s*SELECT\s+TOP\s+(\d+)(.*)$", "SELECT$2 LIMIT $1", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 			return command;
 		}
 
