@@ -9,23 +9,6 @@ namespace HCWebService.Tests
 	// One test a job: the web service over SOAP in its host, the COM component as the pharmacy application loads it.
 	public class JobTests : Pharmacy
 	{
-		// HCInitParameters stops at the card's certificate here (no sign-in), after it has read the pharmacy's parameters;
-		// it then takes the VPN down, which comes up again.
-		private static void SoapInit()
-		{
-			Soap("HCInitParameters", "connStr", ConnStr, "mbo", Mbo, "pin", Pin);
-			Connect();
-		}
-
-		private static IntegrationComponent ComInit()
-		{
-			IntegrationComponent com = new IntegrationComponent();
-			string error;
-			com.HCInitParameters(ConnStr, Mbo, Pin, out error);
-			Connect();
-			return com;
-		}
-
 		[Fact]
 		public void Versions()
 		{
@@ -149,6 +132,8 @@ namespace HCWebService.Tests
 			string id = Prescription("RP-RESULT-1");
 			string resultId = Text(Soap("SendResult", "g1PrescriptionId", id, "comment", "", "answer", "presc_result_ok", "atc", "N02BE01", "qty", 2), "SendResultResult");
 			Assert.Equal("100001 RP-RESULT-1", Sql("SELECT Aid || ' ' || PrescriptionCode FROM G1PrescResult WHERE MessageId IS NOT NULL AND ResultId = '" + resultId + "'"));
+			XmlDocument answer = Logged(WebLog, "SendPrescriptionHRVResponse_" + resultId + ".xml");
+			Assert.Equal(new[] { "PRESC_RESULT_OK", "N02BE01", "2.00", "kom" }, new[] { "InformacijaOIzdavanjuLijeka", "SifraLijekaSupstance", "Kolicina", "Jedinica" }.Select(e => Texts(answer, e).Single()));
 			Confirmed(id, "Result");
 			Assert.Equal(resultId, Text(Soap("SendResult", "g1PrescriptionId", id, "comment", "", "answer", "presc_result_ok", "atc", "N02BE01", "qty", 2), "SendResultResult"));
 
@@ -171,6 +156,9 @@ namespace HCWebService.Tests
 			Confirmed(id, "Result");
 			string reportId = Text(Soap("SendReport", report), "SendReportResult");
 			Assert.Equal(1L, Sql("SELECT count(*) FROM G1PrescReport WHERE MessageId IS NOT NULL AND ReportId = '" + reportId + "'"));
+			XmlDocument xml = Logged(WebLog, "Report_" + reportId + ".xml");
+			Assert.Equal(new[] { "1", "3", "4", "5" }, Texts(xml, "VrstaFinancijskogPodatka"));
+			Assert.Equal(new[] { "20.00", "15.00", "1.00", "14.00" }, Texts(xml, "Iznos"));
 
 			IntegrationComponent com = ComInit();
 			id = Prescription("RP-REPORT-2");
@@ -193,6 +181,7 @@ namespace HCWebService.Tests
 			Confirmed(id, "Result");
 			string cancelId = Text(Soap("CancelPresc", "g1PrescriptionId", id, "docType", 0), "CancelPrescResult");
 			Assert.Equal(1L, Sql("SELECT count(*) FROM G1PrescCancel WHERE MessageId IS NOT NULL AND DocType = 0 AND CancelId = '" + cancelId + "'"));
+			Assert.Equal("OdgovorNaReceptHRV", Texts(Logged(WebLog, "Cancel_" + cancelId + ".xml"), "TipPoruke").Single());
 			Confirmed(id, "Result", Mbo);
 			Assert.Equal("Greška:Storniranje je dozvoljeno samo s karticom korisnika: Ana Kovač, MBO: " + Mbo,
 				Text(Soap("CancelPresc", "g1PrescriptionId", id, "docType", 0), "CancelPrescResult"));
@@ -208,6 +197,9 @@ namespace HCWebService.Tests
 			Confirmed(id, "Report");
 			cancelId = com.CancelPresc(id, 1);
 			WaitFor("SELECT MessageId FROM G1PrescCancel WHERE DocType = 1 AND CancelId = '" + cancelId + "'");
+			XmlDocument storno = Logged(AppDomain.CurrentDomain.BaseDirectory, "Cancel_" + cancelId + ".xml");
+			Assert.Equal("ReceptHRVReport", Texts(storno, "TipPoruke").Single());
+			Assert.Equal(Sql("SELECT MessageId FROM G1PrescReport WHERE G1PrescriptionId = '" + id + "'"), Texts(storno, "IdentifikatorPoruke").Single());
 			Confirmed(id, "Report", Mbo);
 			Assert.StartsWith("Greška:Storniranje je dozvoljeno samo s karticom korisnika: Ana Kovač", com.CancelPresc(id, 1));
 		}

@@ -47,6 +47,23 @@ namespace HCWebService.Tests
 			Assert.True(VPN.ConnectVPN(Profile, out error), error);
 		}
 
+		// HCInitParameters stops at the card's certificate here (no sign-in), after it has read the pharmacy's parameters;
+		// it then takes the VPN down, which comes up again.
+		protected static void SoapInit()
+		{
+			Soap("HCInitParameters", "connStr", ConnStr, "mbo", Mbo, "pin", Pin);
+			Connect();
+		}
+
+		protected static global::HCAgentCom.HCAgentCom.IntegrationComponent ComInit()
+		{
+			global::HCAgentCom.HCAgentCom.IntegrationComponent com = new global::HCAgentCom.HCAgentCom.IntegrationComponent();
+			string error;
+			com.HCInitParameters(ConnStr, Mbo, Pin, out error);
+			Connect();
+			return com;
+		}
+
 		protected static object Sql(string sql)
 		{
 			using (NpgsqlConnection connection = new NpgsqlConnection("Host=127.0.0.1;Database=ljekarna;Username=ljekarna;Password=ljekarna"))
