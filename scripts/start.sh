@@ -28,13 +28,14 @@ bash "$root/stubs/CiscoVpnClient/install.sh"
 
 # the smart-card reader and the card in "Virtual PCD 00 00"
 pgrep -x pcscd >/dev/null || { setsid pcscd --foreground >"$run/pcscd.log" 2>&1 & }
-pkill -f "$run/card/VirtualCard.exe" || true
+pkill -f "card/VirtualCard.exe" || true
 setsid mono "$run/card/VirtualCard.exe" "${CARD_PIN:-1234}" 35963 >"$run/card.log" 2>&1 &
 for i in $(seq 30); do grep -q "u čitaču" "$run/card.log" && break; sleep 1; done
 
-# the host
-pkill -f "fastcgi-mono-server4.*$root/web" || true
-[ -f "$run/nginx/nginx.pid" ] && kill "$(cat "$run/nginx/nginx.pid")" 2>/dev/null || true
+# the host (one that an earlier start left running, from this checkout or another, goes first)
+pkill -f "fastcgi-mono-server4.* /applications=" || true
+pkill -f "nginx -c .*/run/nginx/nginx.conf" || true
+sleep 1
 MONO_IOMAP=all setsid fastcgi-mono-server4 /applications=/:"$root/web",/osiginfo-2:"$root/stubs/hzzo" \
 	/socket=tcp:127.0.0.1:$((port + 1)) >"$run/fastcgi.log" 2>&1 &
 cat >"$run/nginx/nginx.conf" <<CONF

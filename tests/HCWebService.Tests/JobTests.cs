@@ -65,7 +65,8 @@ namespace HCWebService.Tests
 
 			Assert.Equal("", com.DisconnectVPN());
 			Assert.False(com.VPNConnected());
-			Connect();
+			Assert.Equal("true", Text(Soap("ConnectVPN"), "ConnectVPNResult"));
+			Assert.True(com.VPNConnected());
 			Assert.Contains("<ListVPNConnections", Text(Soap("GetActiveVPNConnection"), "xmlDoc"));
 			Assert.Equal("true", Text(Soap("CreateVPNConnection"), "CreateVPNConnectionResult"));
 			Assert.True(com.CreateVPNConnection(out error), error);

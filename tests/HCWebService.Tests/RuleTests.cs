@@ -41,6 +41,19 @@ namespace HCWebService.Tests
 		}
 	}
 
+	public class SmartCardTests
+	{
+		// The sign-in checks the PIN on the card (through the card's CSP) for a new user, against the signed-in user's PIN after that.
+		[Fact]
+		public void PinCheckedByTheCard()
+		{
+			Assert.Equal("Greška:Pogrešan PIN.", SmartCard.CheckCardPin("0000", true, "", ""));
+			Assert.Equal("", SmartCard.CheckCardPin(Pharmacy.Pin, true, "", ""));
+			Assert.Equal("", SmartCard.CheckCardPin("0000", false, "", "0000"));
+			Assert.Equal("Greška:Pogrešan PIN.", SmartCard.CheckCardPin(Pharmacy.Pin, false, "", "0000"));
+		}
+	}
+
 	// The XML that the jobs send, as LogXml writes it when G1LogXMLMessage is "1".
 	public class XmlMessageTests : Pharmacy
 	{
