@@ -77,7 +77,7 @@ namespace com.calvalin.healthcare
 		string ResultPayload { get; }
 	}
 
-	public interface IPrescriptionHRReportResult : IPrescriptionHRV_HIReportResult
+	public interface IPrescriptionHRReportResult
 	{
 	}
 
@@ -93,7 +93,7 @@ namespace com.calvalin.healthcare
 		string HealthInsuranceResultPayload { get; }
 	}
 
-	public interface IPersonRegistryResult : IEndSendRequest
+	public interface IPersonRegistryResult
 	{
 	}
 
@@ -144,7 +144,7 @@ namespace com.calvalin.healthcare
 	}
 
 	// One answer of the agent: it is handed back, or raised with an event (hence EventArgs).
-	public class AgentResult : EventArgs, ILoginResult, IBeginSendRequest, IPrescriptionHRReportResult, IStornoMessageResult, IHealthInsuranceResult,
+	public class AgentResult : EventArgs, ILoginResult, IBeginSendRequest, IPrescriptionHRV_HIReportResult, IPrescriptionHRReportResult, IStornoMessageResult, IHealthInsuranceResult,
 		IPersonRegistryResult, IHCAgentAlarm, ITakeoverPrescriptionHRVResult, IRetrievePrescriptionHRVRequestResult, IPrescriptionsInfo,
 		IPrescriptionHRVRequest, IPrescriptionHRVResponse
 	{
@@ -257,8 +257,8 @@ namespace com.calvalin.healthcare
 		public ILoginResult LoginHCProvider()
 		{
 			if (SSLCertificateProviderExt == null) throw new Exception("SSL certificate providar is not set");
-			XmlDocument login = Load("<PrijavaKorisnika Id=\"Prijava\"><Korisnik>" + SecurityElement(HCProvider.InstanceIdentifier) +
-				"</Korisnik><Ustanova>" + SecurityElement(HCProvider.HCOrganization.InstanceIdentifier) + "</Ustanova></PrijavaKorisnika>");
+			XmlDocument login = Load("<PrijavaKorisnika Id=\"Prijava\"><Korisnik>" + Escape(HCProvider.InstanceIdentifier) +
+				"</Korisnik><Ustanova>" + Escape(HCProvider.HCOrganization.InstanceIdentifier) + "</Ustanova></PrijavaKorisnika>");
 			try
 			{
 				XmlDocument signature = XmlDigitalSignatureProviderExt.SignXml(login, "Prijava");
@@ -269,11 +269,11 @@ namespace com.calvalin.healthcare
 				throw new Exception("Unable to sign xml document", ex);
 			}
 			AgentResult result = NewResult(MessageTypeCode.PRPM_AR100100);
-			result.LoginResultPayload = "<OdgovorNaPrijavu><Korisnik>" + SecurityElement(HCProvider.InstanceIdentifier) + "</Korisnik><Status>Odobreno</Status></OdgovorNaPrijavu>";
+			result.LoginResultPayload = "<OdgovorNaPrijavu><Korisnik>" + Escape(HCProvider.InstanceIdentifier) + "</Korisnik><Status>Odobreno</Status></OdgovorNaPrijavu>";
 			return result;
 		}
 
-		private static string SecurityElement(string text)
+		private static string Escape(string text)
 		{
 			return System.Security.SecurityElement.Escape(text ?? string.Empty);
 		}
@@ -346,8 +346,8 @@ namespace com.calvalin.healthcare
 				else
 					File.WriteAllText(taken, InstanceIdentifier);
 			}
-			result.ResultPayload = "<OdgovorNaZahtjevZaPreuzimanjemReceptHRV><IdentifikatorRecepta>" + SecurityElement(id) + "</IdentifikatorRecepta>" +
-				(error == null ? "<Preuzet>true</Preuzet>" : "<Greska>" + SecurityElement(error) + "</Greska>") + "</OdgovorNaZahtjevZaPreuzimanjemReceptHRV>";
+			result.ResultPayload = "<OdgovorNaZahtjevZaPreuzimanjemReceptHRV><IdentifikatorRecepta>" + Escape(id) + "</IdentifikatorRecepta>" +
+				(error == null ? "<Preuzet>true</Preuzet>" : "<Greska>" + Escape(error) + "</Greska>") + "</OdgovorNaZahtjevZaPreuzimanjemReceptHRV>";
 			return result;
 		}
 
@@ -368,7 +368,7 @@ namespace com.calvalin.healthcare
 		{
 			XmlDocument report = Load(xml);
 			AgentResult result = NewResult(MessageTypeCode.PORX_AR990004);
-			result.ResultPayload = "<PotvrdaReceptHRVReport><IdentifikatorRacuna>" + SecurityElement(Text(report, "IdentifikatorRacuna")) +
+			result.ResultPayload = "<PotvrdaReceptHRVReport><IdentifikatorRacuna>" + Escape(Text(report, "IdentifikatorRacuna")) +
 				"</IdentifikatorRacuna></PotvrdaReceptHRVReport>";
 			Raise(OnPrescriptionHRV_HIReportResult, result);
 			return result.RequestId;
@@ -379,8 +379,8 @@ namespace com.calvalin.healthcare
 			XmlDocument storno = Load(xml);
 			AgentResult result = NewResult(MessageTypeCode.FICR_AR990030);
 			string message = Text(storno, "IdentifikatorPoruke");
-			result.ResponsePayload = "<PotvrdaStorno><IdentifikatorZahtjeva>" + SecurityElement(Text(storno, "IdentifikatorZahtjeva")) + "</IdentifikatorZahtjeva>" +
-				(message == string.Empty ? "<VrstaPogreske>Nepoznata poruka za storno.</VrstaPogreske>" : "<IdentifikatorPoruke>" + SecurityElement(message) + "</IdentifikatorPoruke>") +
+			result.ResponsePayload = "<PotvrdaStorno><IdentifikatorZahtjeva>" + Escape(Text(storno, "IdentifikatorZahtjeva")) + "</IdentifikatorZahtjeva>" +
+				(message == string.Empty ? "<VrstaPogreske>Nepoznata poruka za storno.</VrstaPogreske>" : "<IdentifikatorPoruke>" + Escape(message) + "</IdentifikatorPoruke>") +
 				"</PotvrdaStorno>";
 			Raise(OnStornoMessageResult, result);
 			return result.RequestId;
