@@ -248,10 +248,17 @@ namespace com.calvalin.healthcare
 			return result;
 		}
 
-		// The agent calls back from its own thread.
-		private void Raise(EventHandler handler, AgentResult result)
+		// The agent calls back from its own thread, once CEZIH has answered (after the request has returned), one answer after another.
+		private void Raise(EventHandler handler, params AgentResult[] results)
 		{
-			if (handler != null) ThreadPool.QueueUserWorkItem(state => handler(this, result));
+			if (handler != null) ThreadPool.QueueUserWorkItem(state =>
+			{
+				foreach (AgentResult result in results)
+				{
+					Thread.Sleep(500);
+					handler(this, result);
+				}
+			});
 		}
 
 		public ILoginResult LoginHCProvider()
@@ -287,19 +294,17 @@ namespace com.calvalin.healthcare
 			string file = Path.Combine(DataPath("policies"), patient + ".xml");
 			XmlNodeList policies = File.Exists(file) ? Load(File.ReadAllText(file)).DocumentElement.ChildNodes : null;
 			int total = policies == null ? 0 : policies.Count;
-			if (total == 0)
-			{
-				result.QueryResponseCode = QueryResponseCode.NF;
-				result.HealthInsuranceResultPayload = string.Empty;
-				Raise(OnHealthInsuranceResult, result);
-			}
+			AgentResult[] answers = new AgentResult[Math.Max(total, 1)];
+			result.QueryResponseCode = QueryResponseCode.NF;
+			result.HealthInsuranceResultPayload = string.Empty;
+			answers[0] = result;
 			for (int i = 0; i < total; i++)
 			{
-				AgentResult answer = new AgentResult { AckCode = result.AckCode, RequestId = result.RequestId, ResponseId = Guid.NewGuid().ToString(),
+				answers[i] = new AgentResult { AckCode = result.AckCode, RequestId = result.RequestId, ResponseId = Guid.NewGuid().ToString(),
 					MessageTypeCode = result.MessageTypeCode, ReasonCode = result.ReasonCode, QueryResponseCode = QueryResponseCode.OK,
 					TotalResponses = total, HealthInsuranceResultPayload = policies[i].OuterXml };
-				Raise(OnHealthInsuranceResult, answer);
 			}
+			Raise(OnHealthInsuranceResult, answers);
 			return result.RequestId;
 		}
 

@@ -3,7 +3,7 @@
 // HCWebService.dll, where it takes their place (warning CS0436 is silenced for it).
 // - The connection string keeps SQL Server's keywords (Data Source=host[,port], Initial Catalog, User Id, Password).
 // - A stored-procedure command calls the PostgreSQL function of the same name with its parameters by name.
-// - T-SQL in the text (ISNULL, TOP n, [name]) becomes PostgreSQL's (COALESCE, LIMIT n, "name").
+// - T-SQL in the text (ISNULL, TOP n, [name], NULLs first in ascending order) becomes PostgreSQL's.
 // - Parameters go untyped, so PostgreSQL converts them where it compares or stores them, as SQL Server does;
 //   the readers' getters convert the column's value (tinyint with GetByte, money with GetSqlMoney).
 using System;
@@ -120,9 +120,23 @@ namespace System.Data.SqlClient
 			if (CommandType == CommandType.StoredProcedure)
 				command.CommandText = "SELECT * FROM " + _commandText + "(" + string.Join(", ", arguments) + ")";
 			else
-				command.CommandText = Regex.Replace(Regex.Replace(Regex.Replace(_commandText, @"\bISNULL\s*\(", "COALESCE(", RegexOptions.IgnoreCase),
-					@"\[(\w+)\]", "\"$1\""), @"^\s*SELECT\s+TOP\s+(\d+)(.*)$", "SELECT$2 LIMIT $1", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+				command.CommandText = PostgreSql(_commandText);
 			return command;
+		}
+
+		private static readonly string[][] TSql =
+		{
+			new[] { @"\bISNULL\s*\(", "COALESCE(" },
+			new[] { @"\[(\w+)\]", "\"$1\"" },
+			new[] { @"\bORDER BY (\w+)(\s*)$", "ORDER BY $1 NULLS FIRST$2" },
+			new[] { @"^\s*SELECT\s+TOP\s+(\d+)(.*)$", "SELECT$2 LIMIT $1" }
+		};
+
+		private static string PostgreSql(string sql)
+		{
+			foreach (string[] rule in TSql)
+				sql = Regex.Replace(sql, rule[0], rule[1], RegexOptions.IgnoreCase | RegexOptions.Singleline);
+			return sql;
 		}
 
 		// The value as SQL Server's text form, for PostgreSQL to convert to the type it compares with or stores into.
