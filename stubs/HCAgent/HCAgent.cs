@@ -344,7 +344,7 @@ namespace com.calvalin.healthcare
 			lock (_sync)
 			{
 				string taken = Path.Combine(DataPath("taken"), id);
-				if (id == string.Empty || id.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || !File.Exists(Path.Combine(DataPath("prescriptions"), id + ".xml")))
+				if (id == string.Empty || !File.Exists(Path.Combine(DataPath("prescriptions"), id + ".xml")))
 					error = "Recept " + id + " ne postoji.";
 				else if (File.Exists(taken))
 					error = "Recept " + id + " je već preuzet.";

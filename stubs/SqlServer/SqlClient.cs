@@ -113,7 +113,6 @@ namespace System.Data.SqlClient
 			foreach (SqlParameter parameter in Parameters.Items)
 			{
 				string name = parameter.ParameterName.TrimStart('@');
-				if (arguments.Contains(name + " => @" + name)) continue;
 				arguments.Add(name + " => @" + name);
 				command.Parameters.Add(new NpgsqlParameter(name, NpgsqlDbType.Unknown) { Value = Untyped(parameter.Value) });
 			}
