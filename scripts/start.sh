@@ -2,7 +2,8 @@
 # Starts the web service with its stand-ins, from a clean checkout: installs the Debian packages, builds, starts PostgreSQL with
 # the pharmacy database, pcscd with the virtual readers and the card stand-in, installs the Cisco VPN Client stand-in, and serves
 # the web service (/) and the HZZO stand-in (/osiginfo-2) through fastcgi-mono-server4 and nginx on 127.0.0.1.
-# Settings: HC_PORT (8080), CARD_PIN (the card's PIN, 1234), CEZIH_DATA (CEZIH's data for the HCAgent stand-in, run/cezih).
+# Settings: HC_PORT (8080), CARD_PIN (the card's PIN, 1234), CARD_MBO and CARD_NAME (its holder, 123456789 and Ana Kovač),
+# CEZIH_DATA (CEZIH's data for the HCAgent stand-in, run/cezih).
 # scripts/stop.sh stops it.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
@@ -12,7 +13,7 @@ export CEZIH_DATA=${CEZIH_DATA:-$run/cezih}
 mkdir -p "$run/nginx" "$CEZIH_DATA"
 
 need=()
-for p in mono-complete mono-fastcgi-server4 nginx-light postgresql pcscd libpcsclite1 vsmartcard-vpcd; do
+for p in mono-complete mono-fastcgi-server4 nginx-light postgresql pcscd libpcsclite1 vsmartcard-vpcd openssl gcc; do
 	dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
 done
 if [ ${#need[@]} -gt 0 ]; then
@@ -22,11 +23,15 @@ fi
 
 dotnet build "$root/HCWebService.csproj" -nologo -v q
 dotnet build "$root/stubs/VirtualCard/VirtualCard.csproj" -nologo -v q -o "$run/card" >/dev/null
+mkdir -p "$run/crypt32"
+gcc -shared -fPIC -o "$run/crypt32/libcrypt32.so" "$root/stubs/crypt32/crypt32.c"
+export LD_LIBRARY_PATH=$run/crypt32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
 
 bash "$root/stubs/SqlServer/start.sh"
 bash "$root/stubs/CiscoVpnClient/install.sh"
 
-# the smart-card reader and the card in "Virtual PCD 00 00"
+# the smart-card reader and the card in "Virtual PCD 00 00", its certificate registered for this user
+bash "$root/stubs/VirtualCard/register.sh" "$run/card"
 pgrep -x pcscd >/dev/null || { setsid pcscd --foreground >"$run/pcscd.log" 2>&1 & }
 pkill -f "card/VirtualCard.exe" || true
 setsid mono "$run/card/VirtualCard.exe" "${CARD_PIN:-1234}" 35963 >"$run/card.log" 2>&1 &

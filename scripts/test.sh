@@ -5,4 +5,5 @@ set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 bash "$root/scripts/start.sh"
 export CEZIH_DATA=${CEZIH_DATA:-$root/run/cezih}
+export LD_LIBRARY_PATH=$root/run/crypt32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
 MONO_IOMAP=all dotnet test "$root/tests/HCWebService.Tests/HCWebService.Tests.csproj" -nologo

@@ -3,6 +3,9 @@
 // that the environment variable CEZIH_DATA names (see README) and answers from it.
 using System;
 using System.IO;
+using System.Net;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
 using System.Threading;
 using System.Xml;
 using com.calvalin.healthcare.security;
@@ -208,6 +211,7 @@ namespace com.calvalin.healthcare
 		public event EventHandler OnHCAgentAlarm;
 
 		private static readonly object _sync = new object();
+		private bool _signedIn;
 
 		// CEZIH's side: <CEZIH_DATA>/prescriptions/<IdentifikatorRecepta>.xml, <CEZIH_DATA>/taken/<IdentifikatorRecepta>,
 		// <CEZIH_DATA>/policies/<MBO>.xml
@@ -235,6 +239,8 @@ namespace com.calvalin.healthcare
 
 		private AgentResult NewResult(MessageTypeCode type)
 		{
+			// CEZIH refuses a session that has not signed in
+			if (type != MessageTypeCode.PRPM_AR100100 && !_signedIn) throw new WebException("The request failed with HTTP status 403: Forbidden.");
 			AgentResult result = new AgentResult { AckCode = AckTypeCode.atcAppAck, MessageTypeCode = type, ReasonCode = ReasonCode.NotAvailable };
 			result.RequestId = Guid.NewGuid().ToString();
 			result.ResponseId = Guid.NewGuid().ToString();
@@ -266,17 +272,27 @@ namespace com.calvalin.healthcare
 			if (SSLCertificateProviderExt == null) throw new Exception("SSL certificate providar is not set");
 			XmlDocument login = Load("<PrijavaKorisnika Id=\"Prijava\"><Korisnik>" + Escape(HCProvider.InstanceIdentifier) +
 				"</Korisnik><Ustanova>" + Escape(HCProvider.HCOrganization.InstanceIdentifier) + "</Ustanova></PrijavaKorisnika>");
+			XmlDocument signature;
 			try
 			{
-				XmlDocument signature = XmlDigitalSignatureProviderExt.SignXml(login, "Prijava");
-				login.DocumentElement.AppendChild(login.ImportNode(signature.DocumentElement, true));
+				signature = XmlDigitalSignatureProviderExt.SignXml(login, "Prijava");
 			}
 			catch (Exception ex)
 			{
 				throw new Exception("Unable to sign xml document", ex);
 			}
+			// CEZIH approves the login when its signature verifies with the certificate that signed it
+			SignedXml signed = new SignedXml(login);
+			signed.LoadXml(signature.DocumentElement);
+			X509Certificate2 signer = null;
+			foreach (object clause in signed.KeyInfo)
+				if (clause is KeyInfoX509Data && ((KeyInfoX509Data)clause).Certificates != null)
+					signer = new X509Certificate2((X509Certificate)((KeyInfoX509Data)clause).Certificates[0]);
+			_signedIn = signer != null && signed.CheckSignature(signer, true);
 			AgentResult result = NewResult(MessageTypeCode.PRPM_AR100100);
-			result.LoginResultPayload = "<OdgovorNaPrijavu><Korisnik>" + Escape(HCProvider.InstanceIdentifier) + "</Korisnik><Status>Odobreno</Status></OdgovorNaPrijavu>";
+			if (!_signedIn) result.AckCode = AckTypeCode.Reject;
+			result.LoginResultPayload = "<OdgovorNaPrijavu><Korisnik>" + Escape(HCProvider.InstanceIdentifier) + "</Korisnik><Status>" +
+				(_signedIn ? "Odobreno" : "Odbijeno") + "</Status></OdgovorNaPrijavu>";
 			return result;
 		}
 

@@ -3,6 +3,7 @@
 // against the PIN it was started with. Each message is a 2-byte big-endian length and a payload: 0x00 power off, 0x01 power on,
 // 0x02 reset, 0x04 get ATR, anything else an APDU to answer.
 // Usage: mono VirtualCard.exe PIN [port]   (port 35963 is the reader "Virtual PCD 00 00", 35964 "Virtual PCD 00 01")
+//        mono VirtualCard.exe register card.p12 ca.crt MBO "Ime Prezime"   (the card's registration, register.sh)
 using System;
 using System.IO;
 using System.Linq;
@@ -18,6 +19,11 @@ namespace VirtualCard
 
 		public static void Main(string[] args)
 		{
+			if (args[0] == "register")
+			{
+				Registration.Register(args[1], args[2], args[3], args[4]);
+				return;
+			}
 			byte[] pin = Encoding.ASCII.GetBytes(args[0]);
 			int port = args.Length > 1 ? int.Parse(args[1]) : 35963;
 			while (true)

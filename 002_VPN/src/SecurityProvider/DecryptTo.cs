@@ -77,7 +77,10 @@ namespace com.calvalin.security
                     Marshal.FreeHGlobal(data);
                 }
 
-                _certificate = new X509Certificate(context);
+                // CERT_CONTEXT: dwCertEncodingType, pbCertEncoded, cbCertEncoded, ...
+                byte[] encoded = new byte[Marshal.ReadInt32(context, 2 * IntPtr.Size)];
+                Marshal.Copy(Marshal.ReadIntPtr(context, IntPtr.Size), encoded, 0, encoded.Length);
+                _certificate = new X509Certificate(encoded);
             }
             catch (Exception ex)
             {
