@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts the web service with its stand-ins, from a clean checkout: installs the Debian packages, builds, starts PostgreSQL with
 # the pharmacy database, pcscd with the virtual readers and the card stand-in, installs the Cisco VPN Client stand-in, and serves
-# the web service (/) and the HZZO stand-in (/osiginfo-2) through fastcgi-mono-server4 and nginx on 127.0.0.1.
+# the web service (/) and the HZZO stand-in (/osiginfo-2, and at HZZO's address over TLS) through fastcgi-mono-server4 and
+# nginx on 127.0.0.1. It registers the card's certificate for this user and adds servis.hzzo-net.hr to /etc/hosts.
 # Settings: HC_PORT (8080), CARD_PIN (the card's PIN, 1234), CARD_MBO and CARD_NAME (its holder, 123456789 and Ana Kovač),
 # CEZIH_DATA (CEZIH's data for the HCAgent stand-in, run/cezih).
 # scripts/stop.sh stops it.
@@ -43,6 +44,10 @@ pkill -f "nginx -c .*/run/nginx/nginx.conf" || true
 sleep 1
 MONO_IOMAP=all setsid fastcgi-mono-server4 /applications=/:"$root/web",/osiginfo-2:"$root/stubs/hzzo" \
 	/socket=tcp:127.0.0.1:$((port + 1)) >"$run/fastcgi.log" 2>&1 &
+# HZZO at the address the code names (https://servis.hzzo-net.hr/osiginfo-2 and :8446): this machine, over TLS
+grep -q " servis.hzzo-net.hr$" /etc/hosts || echo "127.0.0.1 servis.hzzo-net.hr" >>/etc/hosts
+[ -f "$run/nginx/hzzo.crt" ] || openssl req -x509 -newkey rsa:2048 -nodes -keyout "$run/nginx/hzzo.key" -out "$run/nginx/hzzo.crt" \
+	-days 3650 -subj "/CN=servis.hzzo-net.hr" 2>/dev/null
 cat >"$run/nginx/nginx.conf" <<CONF
 pid $run/nginx/nginx.pid;
 error_log $run/nginx/error.log;
@@ -61,9 +66,24 @@ http {
 			fastcgi_param PATH_INFO "";
 		}
 	}
+	server {
+		listen 127.0.0.1:443 ssl;
+		listen 127.0.0.1:8446 ssl;
+		ssl_certificate $run/nginx/hzzo.crt;
+		ssl_certificate_key $run/nginx/hzzo.key;
+		location = /osiginfo-2 {
+			fastcgi_pass 127.0.0.1:$((port + 1));
+			include /etc/nginx/fastcgi_params;
+			fastcgi_param SCRIPT_FILENAME $root/stubs/hzzo/osiginfo.asmx;
+			fastcgi_param SCRIPT_NAME /osiginfo-2/osiginfo.asmx;
+			fastcgi_param DOCUMENT_URI /osiginfo-2/osiginfo.asmx;
+			fastcgi_param REQUEST_URI /osiginfo-2/osiginfo.asmx;
+			fastcgi_param PATH_INFO "";
+		}
+	}
 }
 CONF
 nginx -c "$run/nginx/nginx.conf"
 for i in $(seq 60); do curl -fs "http://127.0.0.1:$port/HCWebService.asmx?wsdl" >/dev/null && break; sleep 1; done
 echo "HCWebService: http://127.0.0.1:$port/HCWebService.asmx"
-echo "HZZO osiginfo stand-in: http://127.0.0.1:$port/osiginfo-2/osiginfo.asmx"
+echo "HZZO osiginfo stand-in: http://127.0.0.1:$port/osiginfo-2/osiginfo.asmx, https://servis.hzzo-net.hr[:8446]/osiginfo-2"
