@@ -15,12 +15,12 @@ namespace HCAgentComExample
 			Console.WriteLine("ListSmartCardReaders: " + component.ListSmartCardReaders());
 
 			string error;
+			Console.WriteLine("ConnectVPN: " + component.ConnectVPN(out error) + " " + error);
 			int result = component.HCInitParameters(args[0], args[1], args[2], out error);
 			Console.WriteLine("HCInitParameters: " + result + " " + error);
 			Console.WriteLine("VPNConnected: " + component.VPNConnected());
 			if (args.Length < 4) return;
 
-			Console.WriteLine("ConnectVPN: " + component.ConnectVPN(out error) + " " + error);
 			string takeoverId;
 			result = component.TakeoverPresc(args[3], out takeoverId, out error);
 			Console.WriteLine("TakeoverPresc: " + result + " " + takeoverId + " " + error);
