@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using Xunit;
 using IntegrationComponent = global::HCAgentCom.HCAgentCom.IntegrationComponent;
@@ -46,6 +48,13 @@ namespace HCWebService.Tests
 			Assert.Equal("true", Text(Soap("CopyCertificatesToLMUpdateVPNConnections"), "CopyCertificatesToLMUpdateVPNConnectionsResult"));
 			string error;
 			Assert.True(new IntegrationComponent().CopyCertificatesToLMUpdateVPNConnections(Mbo, out error), error);
+			X509Store machine = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+			machine.Open(OpenFlags.ReadWrite);
+			X509Certificate2Collection copied = machine.Certificates.Find(X509FindType.FindBySubjectName, "cezih", true);
+			Assert.StartsWith("SERIALNUMBER=" + Mbo + ", ", copied[0].Subject);
+			// Mono has no friendly name, from which CreateVPNConnection names a profile for each of these
+			machine.RemoveRange(copied);
+			machine.Close();
 		}
 
 		[Fact]
@@ -73,23 +82,30 @@ namespace HCWebService.Tests
 		}
 
 		[Fact]
-		public void SignInStopsAtTheCardCheck()
+		public void SignIn()
 		{
 			Sql("DELETE FROM Users");
 			XmlElement response = Soap("HCInitParameters", "connStr", ConnStr, "mbo", Mbo, "pin", Pin);
 			Assert.Equal("1", Text(response, "HCInitParametersResult"));
 			Assert.Equal("Greška:Ne postoji HzzoUserCode za MBO: " + Mbo, Text(response, "error"));
 
-			Sql("INSERT INTO Users VALUES ('" + Mbo + "', 'Ana Kovač', 'HZ1234'); UPDATE ComputersOnLan SET G1SmartCardReader = 'Virtual PCD 00 01'");
+			Sql("INSERT INTO Users VALUES ('" + Mbo + "', 'Ana Kovač', 'HZ1234'), ('987654321', 'Marko Horvat', 'HZ9876'); " +
+				"UPDATE ComputersOnLan SET G1SmartCardReader = 'Virtual PCD 00 01'");
 			IntegrationComponent com = new IntegrationComponent();
 			string error;
 			Assert.Equal(1, com.HCInitParameters(ConnStr, Mbo, Pin, out error));
 			Assert.StartsWith("Greška:Smart kartica nije u čitaču. ", error);
 
 			Sql("UPDATE ComputersOnLan SET G1SmartCardReader = 'Virtual PCD 00 00'");
-			Assert.Equal(-1, com.HCInitParameters(ConnStr, Mbo, Pin, out error));
+			Assert.Equal(-1, com.HCInitParameters(ConnStr, "987654321", Pin, out error));
 			Assert.StartsWith("Greška:Kartica u čitaču je promijenjena.", error);
 			Assert.False(com.VPNConnected());
+			Connect();
+
+			Assert.Equal(-1, com.HCInitParameters(ConnStr, Mbo, "4321", out error));
+			Assert.Equal("Greška:Pogrešan PIN.", error);
+			Assert.Equal(0, com.HCInitParameters(ConnStr, Mbo, Pin, out error));
+			SoapInit();
 		}
 
 		[Fact]
@@ -105,6 +121,56 @@ namespace HCWebService.Tests
 			string error;
 			Assert.Equal(0, ComInit().UpdatePatientPolicyStatusHzzo("100000002", out error));
 			Assert.Equal(1, Convert.ToInt32(Sql("SELECT ResponseStatus FROM G1PatientInsuranceDetails WHERE PatientCode = '100000002' AND InsuranceStatus = 'Istekla'")));
+
+			// at HZZO's own address (https://servis.hzzo-net.hr/osiginfo-2 and :8446)
+			Sql("DELETE FROM G1PatientInsuranceDetails");
+			Assert.Equal("0", Text(Soap("WS_UpdatePatientPolicyStatus", "patientCode", "100000001"), "WS_UpdatePatientPolicyStatusResult"));
+			Assert.Equal("0", Text(Soap("WS_UpdatePatientPolicyStatus8446", "patientCode", "100000002"), "WS_UpdatePatientPolicyStatus8446Result"));
+			Assert.Equal("10000000101 Aktivna D-100000001 Aktivna", Sql("SELECT concat_ws(' ', InsuranceNo, InsuranceStatus, AddInsNo, AddInsStatus) FROM G1PatientInsuranceDetails WHERE PatientCode = '100000001'"));
+			Assert.Equal("Istekla Istekla", Sql("SELECT concat_ws(' ', NULLIF(InsuranceNo, ''), InsuranceStatus, NULLIF(AddInsNo, ''), AddInsStatus) FROM G1PatientInsuranceDetails WHERE PatientCode = '100000002'"));
+		}
+
+		// CEZIH answers with one message a policy, through the agent's event.
+		[Fact]
+		public void InsuranceStatusFromCezih()
+		{
+			Sql("UPDATE Parameter SET Value = '0' WHERE ParameterName = 'EPrescriptionInsuranceHZZO'");
+			Directory.CreateDirectory(Path.Combine(CezihData, "policies"));
+			SoapInit();
+			IntegrationComponent com = ComInit();
+			string[] patients = { "200000001", "200000002", "200000003", "200000004" };
+			foreach (string patient in patients)
+				File.WriteAllText(Path.Combine(CezihData, "policies", patient + ".xml"), "<Police>" + Policy("Osnovno", "1" + patient) + Policy("Dopunsko", "D-" + patient) + "</Police>");
+
+			string error;
+			Assert.Equal("0", Text(Soap("GetPatientPolicyStatus", "mbo", Mbo, "patientCode", patients[0], "patientCodeType", 1, "insuranceCompany", 1), "GetPatientPolicyStatusResult"));
+			Assert.Equal("0", Text(Soap("UpdatePatientPolicyStatus", "mbo", Mbo, "patientCode", patients[1], "patientCodeType", 1, "insuranceCompany", 1), "UpdatePatientPolicyStatusResult"));
+			Assert.Equal(0, com.GetPatientPolicyStatus(Mbo, patients[2], 1, 1, out error));
+			Assert.Equal(0, com.UpdatePatientPolicyStatus(Mbo, patients[3], 1, 1, out error));
+			foreach (string patient in patients)
+				Assert.Equal("1" + patient + " Aktivna D-" + patient + " Aktivna", WaitFor("SELECT concat_ws(' ', InsuranceNo, InsuranceStatus, AddInsNo, AddInsStatus) " +
+					"FROM G1PatientInsuranceDetails WHERE AddInsNo IS NOT NULL AND InsuranceNo IS NOT NULL AND PatientCode = '" + patient + "'"));
+		}
+
+		private static string Policy(string type, string number)
+		{
+			return "<Polica><OsiguravateljITipPolice>HZZO" + type + "</OsiguravateljITipPolice><BrojPolice>" + number + "</BrojPolice><TipPoliceOsiguranja>" + type +
+				"</TipPoliceOsiguranja><StatusPolice>Aktivna</StatusPolice><Od>20260101</Od><Do>20271231</Do><Osiguravatelj>HZZO</Osiguravatelj></Polica>";
+		}
+
+		[Fact]
+		public void PrescriptionsByPatient()
+		{
+			SoapInit();
+			CezihPrescription("RP-PATIENT-1", "300000001");
+			XmlElement response = Soap("GetPrescByPatient", "mbo", Mbo, "cashRegister", 1, "patientCode", "300000001", "patientCodeType", 1);
+			Assert.Equal("0", Text(response, "GetPrescByPatientResult"));
+			Assert.Equal("RP-PATIENT-1", Sql("SELECT PrescriptionCode FROM G1Prescription WHERE RequestId = '" + Text(response, "requestId") + "'"));
+
+			CezihPrescription("RP-PATIENT-2", "300000002");
+			string requestId, error;
+			Assert.Equal(0, ComInit().GetPrescByPatient(Mbo, 1, "300000002", 1, out requestId, out error));
+			Assert.Equal("RP-PATIENT-2", WaitFor("SELECT PrescriptionCode FROM G1Prescription WHERE RequestId = '" + requestId + "'"));
 		}
 
 		[Fact]
@@ -126,6 +192,7 @@ namespace HCWebService.Tests
 			Assert.Equal("Recept RP-TAKE-2 je već preuzet.", WaitFor("SELECT NULLIF(ErrorDescription, '') FROM G1PrescTakeover WHERE TakeoverId = '" + takeoverId + "'"));
 		}
 
+		// CEZIH's acknowledgement of the answer arrives through the agent's event, which then sends the report.
 		[Fact]
 		public void DispensingAnswer()
 		{
@@ -135,40 +202,42 @@ namespace HCWebService.Tests
 			Assert.Equal("100001 RP-RESULT-1", Sql("SELECT Aid || ' ' || PrescriptionCode FROM G1PrescResult WHERE MessageId IS NOT NULL AND ResultId = '" + resultId + "'"));
 			XmlDocument answer = Logged(WebLog, "SendPrescriptionHRVResponse_" + resultId + ".xml");
 			Assert.Equal(new[] { "PRESC_RESULT_OK", "N02BE01", "2.00", "kom" }, new[] { "InformacijaOIzdavanjuLijeka", "SifraLijekaSupstance", "Kolicina", "Jedinica" }.Select(e => Texts(answer, e).Single()));
-			Confirmed(id, "Result");
+			Assert.Equal(resultId, WaitFor("SELECT ResultId::text FROM G1Prescription WHERE SendResultStatus = 1 AND G1PrescriptionId = '" + id + "'"));
 			Assert.Equal(resultId, Text(Soap("SendResult", "g1PrescriptionId", id, "comment", "", "answer", "presc_result_ok", "atc", "N02BE01", "qty", 2), "SendResultResult"));
+			WaitFor("SELECT ReportId FROM G1Prescription WHERE SendReportStatus = 1 AND G1PrescriptionId = '" + id + "'");
 
 			IntegrationComponent com = ComInit();
 			id = Prescription("RP-RESULT-2");
 			resultId = com.SendResult(id, "", "presc_result_ok", "N02BE01", 1);
 			Assert.Equal("RP-RESULT-2", WaitFor("SELECT PrescriptionCode FROM G1PrescResult WHERE MessageId IS NOT NULL AND ResultId = '" + resultId + "'"));
-			Confirmed(id, "Result");
+			Assert.Equal(resultId, WaitFor("SELECT ResultId::text FROM G1Prescription WHERE SendResultStatus = 1 AND G1PrescriptionId = '" + id + "'"));
 			Assert.Equal(resultId, com.SendResult(id, "", "presc_result_ok", "N02BE01", 1));
+			WaitFor("SELECT ReportId FROM G1Prescription WHERE SendReportStatus = 1 AND G1PrescriptionId = '" + id + "'");
 		}
 
+		// The report goes once the answer is acknowledged, with what the pharmacy charged; CEZIH's response through the event.
 		[Fact]
 		public void Report()
 		{
 			SoapInit();
 			string id = Prescription("RP-REPORT-1");
 			object[] report = { "g1PrescriptionId", id, "prescType", "HZZO", "comment", "", "hzzoPrice", 20, "addPayment", 5, "hzzoPointAmount", 1, "hzzoDebit", 14 };
-			Soap("SendResult", "g1PrescriptionId", id, "comment", "", "answer", "presc_result_ok", "atc", "N02BE01", "qty", 2);
 			Assert.Equal("", Text(Soap("SendReport", report), "SendReportResult"));
-			Confirmed(id, "Result");
-			string reportId = Text(Soap("SendReport", report), "SendReportResult");
-			Assert.Equal(1L, Sql("SELECT count(*) FROM G1PrescReport WHERE MessageId IS NOT NULL AND ReportId = '" + reportId + "'"));
+			Soap("SendResult", "g1PrescriptionId", id, "comment", "", "answer", "presc_result_ok", "atc", "N02BE01", "qty", 2);
+			string reportId = WaitFor("SELECT ReportId::text FROM G1Prescription WHERE SendReportStatus = 1 AND G1PrescriptionId = '" + id + "'").ToString();
+			Assert.Equal(reportId, Text(Soap("SendReport", report), "SendReportResult"));
+			Assert.Equal("atcAppAck", Sql("SELECT AckCode FROM G1PrescReport WHERE MessageId IS NOT NULL AND ReportId = '" + reportId + "'"));
 			XmlDocument xml = Logged(WebLog, "Report_" + reportId + ".xml");
 			Assert.Equal(new[] { "1", "3", "4", "5" }, Texts(xml, "VrstaFinancijskogPodatka"));
 			Assert.Equal(new[] { "20.00", "15.00", "1.00", "14.00" }, Texts(xml, "Iznos"));
 
 			IntegrationComponent com = ComInit();
 			id = Prescription("RP-REPORT-2");
-			com.SendResult(id, "", "presc_result_ok", "N02BE01", 1);
-			WaitFor("SELECT MessageId FROM G1PrescResult WHERE G1PrescriptionId = '" + id + "'");
 			Assert.Equal("", com.SendReport(id, "HZZO", "", 20, 5, 1, 14));
-			Confirmed(id, "Result");
-			reportId = com.SendReport(id, "HZZO", "", 20, 5, 1, 14);
-			WaitFor("SELECT MessageId FROM G1PrescReport WHERE ReportId = '" + reportId + "'");
+			com.SendResult(id, "", "presc_result_ok", "N02BE01", 1);
+			reportId = WaitFor("SELECT ReportId::text FROM G1Prescription WHERE SendReportStatus = 1 AND G1PrescriptionId = '" + id + "'").ToString();
+			Assert.Equal(reportId, com.SendReport(id, "HZZO", "", 20, 5, 1, 14));
+			Assert.Equal("atcAppAck", Sql("SELECT AckCode FROM G1PrescReport WHERE MessageId IS NOT NULL AND ReportId = '" + reportId + "'"));
 		}
 
 		[Fact]
@@ -176,33 +245,30 @@ namespace HCWebService.Tests
 		{
 			SoapInit();
 			string id = Prescription("RP-STORNO-1");
-			Soap("SendResult", "g1PrescriptionId", id, "comment", "", "answer", "presc_result_ok", "atc", "N02BE01", "qty", 2);
 			Assert.Equal("Za recept nije primljen \"rezultat odgovora na recept\" od sustava Cezih. Brisanje nije moguće.",
 				Text(Soap("CancelPresc", "g1PrescriptionId", id, "docType", 0), "CancelPrescResult"));
-			Confirmed(id, "Result");
+			Soap("SendResult", "g1PrescriptionId", id, "comment", "", "answer", "presc_result_ok", "atc", "N02BE01", "qty", 2);
+			WaitFor("SELECT ResultId FROM G1Prescription WHERE SendResultStatus = 1 AND G1PrescriptionId = '" + id + "'");
 			string cancelId = Text(Soap("CancelPresc", "g1PrescriptionId", id, "docType", 0), "CancelPrescResult");
-			Assert.Equal(1L, Sql("SELECT count(*) FROM G1PrescCancel WHERE MessageId IS NOT NULL AND DocType = 0 AND CancelId = '" + cancelId + "'"));
+			Assert.Equal("atcAppAck", WaitFor("SELECT AckCode FROM G1PrescCancel WHERE MessageId IS NOT NULL AND DocType = 0 AND CancelId = '" + cancelId + "'"));
 			Assert.Equal("OdgovorNaReceptHRV", Texts(Logged(WebLog, "Cancel_" + cancelId + ".xml"), "TipPoruke").Single());
-			Confirmed(id, "Result", Mbo);
-			Assert.Equal("Greška:Storniranje je dozvoljeno samo s karticom korisnika: Ana Kovač, MBO: " + Mbo,
+			// an answer that another pharmacist's card sent
+			Sql("INSERT INTO Users VALUES ('987654321', 'Marko Horvat', 'HZ9876'); UPDATE G1PrescResult SET Mbo = '987654321' WHERE G1PrescriptionId = '" + id + "'");
+			Assert.Equal("Greška:Storniranje je dozvoljeno samo s karticom korisnika: Marko Horvat, MBO: 987654321",
 				Text(Soap("CancelPresc", "g1PrescriptionId", id, "docType", 0), "CancelPrescResult"));
 
 			IntegrationComponent com = ComInit();
 			id = Prescription("RP-STORNO-2");
-			com.SendResult(id, "", "presc_result_ok", "N02BE01", 1);
-			WaitFor("SELECT MessageId FROM G1PrescResult WHERE G1PrescriptionId = '" + id + "'");
-			Confirmed(id, "Result");
 			Assert.Equal("Za recept nije primljen \"odgovor na report\" od sustava Cezih. Brisanje nije moguće.", com.CancelPresc(id, 1));
-			com.SendReport(id, "HZZO", "", 20, 5, 1, 14);
-			WaitFor("SELECT MessageId FROM G1PrescReport WHERE G1PrescriptionId = '" + id + "'");
-			Confirmed(id, "Report");
+			com.SendResult(id, "", "presc_result_ok", "N02BE01", 1);
+			WaitFor("SELECT ReportId FROM G1Prescription WHERE SendReportStatus = 1 AND G1PrescriptionId = '" + id + "'");
 			cancelId = com.CancelPresc(id, 1);
-			WaitFor("SELECT MessageId FROM G1PrescCancel WHERE DocType = 1 AND CancelId = '" + cancelId + "'");
+			Assert.Equal("atcAppAck", WaitFor("SELECT AckCode FROM G1PrescCancel WHERE MessageId IS NOT NULL AND DocType = 1 AND CancelId = '" + cancelId + "'"));
 			XmlDocument storno = Logged(AppDomain.CurrentDomain.BaseDirectory, "Cancel_" + cancelId + ".xml");
 			Assert.Equal("ReceptHRVReport", Texts(storno, "TipPoruke").Single());
 			Assert.Equal(Sql("SELECT MessageId FROM G1PrescReport WHERE G1PrescriptionId = '" + id + "'"), Texts(storno, "IdentifikatorPoruke").Single());
-			Confirmed(id, "Report", Mbo);
-			Assert.StartsWith("Greška:Storniranje je dozvoljeno samo s karticom korisnika: Ana Kovač", com.CancelPresc(id, 1));
+			Sql("UPDATE G1PrescReport SET Mbo = '987654321' WHERE G1PrescriptionId = '" + id + "'");
+			Assert.StartsWith("Greška:Storniranje je dozvoljeno samo s karticom korisnika: Marko Horvat", com.CancelPresc(id, 1));
 		}
 	}
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security;
 using System.Text;
@@ -14,7 +15,8 @@ using Xunit;
 namespace HCWebService.Tests
 {
 	// The pharmacy's state for each test: the database anew with the pharmacy's parameters, this computer (card in
-	// "Virtual PCD 00 00") and its user, and the VPN tunnel up. The services are those that scripts/start.sh starts.
+	// "Virtual PCD 00 00") and its user, and the VPN tunnel up. The services, and the card's certificate, are those that
+	// scripts/start.sh starts and registers.
 	public abstract class Pharmacy
 	{
 		public const string ConnStr = "Data Source=127.0.0.1;Initial Catalog=ljekarna;User Id=ljekarna;Password=ljekarna";
@@ -37,7 +39,8 @@ namespace HCWebService.Tests
 				"INSERT INTO Users VALUES ('" + Mbo + "', 'Ana Kovač', 'HZ1234');" +
 				"INSERT INTO ComputersOnLan VALUES ('" + Dns.GetHostName() + "', 'Virtual PCD 00 00', '1.2.3.4.100001')");
 			string profiles = Path.Combine(Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Cisco Systems\\VPN Client").GetValue("InstallPath").ToString(), "Profiles");
-			File.WriteAllText(Path.Combine(profiles, Profile + ".pcf"), "[main]\nHost=pvpri.cezih.hr\n");
+			File.WriteAllText(Path.Combine(profiles, Profile + ".pcf"), "[main]\nHost=pvpri.cezih.hr\nCertSubjectName=2.5.4.5=#1309" +
+				string.Concat(Mbo.Select(c => ((int)c).ToString("x2"))) + ",cn=ana kovač cezih,c=hr\n");
 			Connect();
 		}
 
@@ -47,20 +50,18 @@ namespace HCWebService.Tests
 			Assert.True(VPN.ConnectVPN(Profile, out error), error);
 		}
 
-		// HCInitParameters stops at the card's certificate here (no sign-in), after it has read the pharmacy's parameters;
-		// it then takes the VPN down, which comes up again.
+		// The sign-in to CEZIH with the card (the first one of a process logs in, later ones check the PIN).
 		protected static void SoapInit()
 		{
-			Soap("HCInitParameters", "connStr", ConnStr, "mbo", Mbo, "pin", Pin);
-			Connect();
+			XmlElement response = Soap("HCInitParameters", "connStr", ConnStr, "mbo", Mbo, "pin", Pin);
+			Assert.Equal("0", Text(response, "HCInitParametersResult"));
 		}
 
 		protected static global::HCAgentCom.HCAgentCom.IntegrationComponent ComInit()
 		{
 			global::HCAgentCom.HCAgentCom.IntegrationComponent com = new global::HCAgentCom.HCAgentCom.IntegrationComponent();
 			string error;
-			com.HCInitParameters(ConnStr, Mbo, Pin, out error);
-			Connect();
+			Assert.Equal(0, com.HCInitParameters(ConnStr, Mbo, Pin, out error));
 			return com;
 		}
 
@@ -74,24 +75,22 @@ namespace HCWebService.Tests
 			}
 		}
 
-		// A prescription that CEZIH keeps and that the pharmacy has fetched, with what the pharmacy charged for it.
-		protected static string Prescription(string code)
+		// A prescription that CEZIH keeps for a patient.
+		protected static void CezihPrescription(string code, string patient)
 		{
 			Directory.CreateDirectory(Path.Combine(CezihData, "prescriptions"));
 			File.Delete(Path.Combine(CezihData, "taken", code));
 			File.WriteAllText(Path.Combine(CezihData, "prescriptions", code + ".xml"), "<ReceptHRV><IdentifikatorRecepta>" + code +
-				"</IdentifikatorRecepta><Pacijent><IdentifikacijskiBroj>100000001</IdentifikacijskiBroj></Pacijent></ReceptHRV>");
+				"</IdentifikatorRecepta><Pacijent><IdentifikacijskiBroj>" + patient + "</IdentifikacijskiBroj></Pacijent></ReceptHRV>");
+		}
+
+		// A prescription that CEZIH keeps and that the pharmacy has fetched, with what the pharmacy charged for it.
+		protected static string Prescription(string code)
+		{
+			CezihPrescription(code, "100000001");
 			return Sql("INSERT INTO G1Prescription (PrescriptionCode, SerialNo, DrugType, Application, Unit, DoctorFirstName, DoctorLastName, DoctorCode, " +
 				"DoctorFirmCode, PrescType, Note, HzzoPrice, AddPayment, HzzoPointAmount, HzzoDebit) VALUES ('" + code + "', 'S-1', 'LIJEK', '1x1', 'kom', " +
 				"'Ivo', 'Ivić', 'D-1', 'F-1', 'HZZO', '', 20, 5, 1, 14) RETURNING G1PrescriptionId").ToString();
-		}
-
-		// CEZIH's acknowledgement of the answer (or report), which reaches the database through the agent's events after a sign-in.
-		protected static void Confirmed(string g1PrescriptionId, string kind, string mbo = "")
-		{
-			Sql("UPDATE G1Presc" + kind + " SET Mbo = '" + mbo + "' WHERE G1PrescriptionId = '" + g1PrescriptionId + "';" +
-				"UPDATE G1Prescription p SET Send" + kind + "Status = 1, " + kind + "Id = r." + kind + "Id FROM G1Presc" + kind + " r " +
-				"WHERE r.G1PrescriptionId = p.G1PrescriptionId AND p.G1PrescriptionId = '" + g1PrescriptionId + "'");
 		}
 
 		protected static object WaitFor(string sql)

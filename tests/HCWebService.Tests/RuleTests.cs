@@ -59,20 +59,24 @@ namespace HCWebService.Tests
 	{
 		private static readonly string BaseDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
+		// The report that the acknowledged answer sends carries what the pharmacy charged, by the kind of prescription.
 		[Fact]
 		public void ReportFinancialKinds()
 		{
 			var com = ComInit();
 			string id = Prescription("RP-XML-REPORT");
+			Sql("UPDATE G1Prescription SET PrescType = 'HZZO_DOP', Note = 'Račun', HzzoPrice = 20.5, AddPayment = 5.25 WHERE G1PrescriptionId = '" + id + "'");
 			com.SendResult(id, "", "presc_result_ok", "N02BE01", 1);
-			WaitFor("SELECT MessageId FROM G1PrescResult WHERE G1PrescriptionId = '" + id + "'");
-			Confirmed(id, "Result");
-			XmlDocument report = Logged(BaseDirectory, "Report_" + com.SendReport(id, "HZZO_DOP", "Račun", 20.5, 5.25, 1, 14) + ".xml");
+			XmlDocument report = Logged(BaseDirectory, "Report_" + WaitFor("SELECT ReportId FROM G1PrescReport WHERE MessageId IS NOT NULL AND G1PrescriptionId = '" + id + "'") + ".xml");
 			Assert.Equal(new[] { "2", "3", "4", "5" }, Texts(report, "VrstaFinancijskogPodatka"));
 			Assert.Equal(new[] { "20.50", "15.25", "1.00", "14.00" }, Texts(report, "Iznos"));
 			Assert.Equal("Racun", Texts(report, "Napomena").Single());
 			Assert.Equal("100001" + Sql("SELECT ResultId FROM G1PrescResult WHERE G1PrescriptionId = '" + id + "'"), Texts(report, "IdentifikatorOdgovoraNaRecept").Single());
-			report = Logged(BaseDirectory, "Report_" + com.SendReport(id, "HZZOZZR", "", 20, 0, 0, 0) + ".xml");
+
+			id = Prescription("RP-XML-REPORT-ZZR");
+			Sql("UPDATE G1Prescription SET PrescType = 'HZZOZZR', AddPayment = 0, HzzoPointAmount = 0, HzzoDebit = 0 WHERE G1PrescriptionId = '" + id + "'");
+			com.SendResult(id, "", "presc_result_ok", "N02BE01", 1);
+			report = Logged(BaseDirectory, "Report_" + WaitFor("SELECT ReportId FROM G1PrescReport WHERE MessageId IS NOT NULL AND G1PrescriptionId = '" + id + "'") + ".xml");
 			Assert.Equal(new[] { "1", "3", "4", "6" }, Texts(report, "VrstaFinancijskogPodatka"));
 			Assert.Empty(Texts(report, "Napomena"));
 		}
