@@ -29,16 +29,14 @@ namespace VirtualCard
 				foreach (X509Certificate2 old in new X509Certificate2Collection(store.Certificates))
 				{
 					if (old.Issuer != ca.Subject) continue;
-					Persist(MonoContainer(old), -1, null);
-					Persist(MonoContainer(old), KeySpec, null);
+					if (storeName == StoreName.My) Persist(MonoContainer(old), null);
 					store.Remove(old);
 				}
 				store.Add(storeName == StoreName.My ? new X509Certificate2(card.RawData) : ca);
 				store.Close();
 			}
 			string container = MonoContainer(card);
-			Persist(container, -1, key);
-			Persist(container, KeySpec, key);
+			Persist(container, key);
 
 			string crypt32 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "crypt32", "My");
 			if (Directory.Exists(crypt32)) Directory.Delete(crypt32, true);
@@ -59,15 +57,17 @@ namespace VirtualCard
 			return BitConverter.ToString(hash).Replace("-", string.Empty);
 		}
 
-		// The key under (provider type, container, key number); without a key, what was kept there is deleted.
-		private static void Persist(string container, int keyNumber, RSAParameters? key)
+		// The key under the container, for Mono's default key number and the CSP's key spec; without a key, what was kept there
+		// is deleted.
+		private static void Persist(string container, RSAParameters? key)
 		{
-			using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(new CspParameters(ProviderType, null, container) { KeyNumber = keyNumber }))
-			{
-				if (key.HasValue) rsa.ImportParameters(key.Value);
-				rsa.PersistKeyInCsp = key.HasValue; // Mono saves the key when this is set
-				if (!key.HasValue) rsa.Clear();
-			}
+			foreach (int keyNumber in new[] { -1, KeySpec })
+				using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(new CspParameters(ProviderType, null, container) { KeyNumber = keyNumber }))
+				{
+					if (key.HasValue) rsa.ImportParameters(key.Value);
+					rsa.PersistKeyInCsp = key.HasValue; // Mono saves the key when this is set
+					if (!key.HasValue) rsa.Clear();
+				}
 		}
 	}
 }
