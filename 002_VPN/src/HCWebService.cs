@@ -346,7 +346,7 @@ namespace HCWebService
                     log.Fatal("MBOCard: " + card);
                     error = "Greška:Kartica u čitaču je promijenjena.\nProvjerite karticu u čitaču.\nPonovo se prijavite na sustav CEZIH.";
                     log.Fatal(error);
-                    DisconnectVPN(out error);
+                    DisconnectVPN(out string errorVPN);
                     return -1;
                 }
                 log.Info("CheckMBOFromSmartCard done");
@@ -1076,7 +1076,7 @@ namespace HCWebService
                     log.Fatal("MBO From Client: " + mbo);
                     error = "Greška:Kartica u čitaču je promijenjena.\nProvjerite karticu u čitaču.\nPonovo se prijavite na sustav CEZIH.";
                     log.Fatal(error);
-                    DisconnectVPN(out error);
+                    DisconnectVPN(out string errorVPN);
                     return -1;
                 }
                 requestId = useRetrievePrescriptionId.ToString();
@@ -2269,7 +2269,7 @@ namespace HCWebService
             if (ex.Message.Contains("Unable to sign xml document"))
             {
                 error = "Greška:Smart kartica je promijenjena.\nPrijavite se ponovo na sustav CEZIH.";
-                DisconnectVPN(out error); //InnerException = {"Input buffer size cannot exceed 0x1FFFFFF."}
+                DisconnectVPN(out string errorVPN); //InnerException = {"Input buffer size cannot exceed 0x1FFFFFF."}
             }
             else if (ex.Message.Contains("Unable to insert xml digital signature"))
                 error = "Greška:Digitalni potpis nije ispravan.\nPrijavite se ponovo na sustav CEZIH.";
@@ -2280,7 +2280,7 @@ namespace HCWebService
             else if (ex.Message.Contains("Could not create SSL/TLS secure channel"))
             {
                 error = "Greška:Komunikacija sa sustavom je prekinuta.\nPrijavite se ponovo na sustav CEZIH.";
-                DisconnectVPN(out error);
+                DisconnectVPN(out string errorVPN);
                 return ReturnValue.ERROR_CRITICAL_RESTART;
             }
 
@@ -2290,7 +2290,7 @@ namespace HCWebService
                 if (ex.InnerException.Message.Contains("The remote name could not be resolved") || ex.InnerException.Message.Contains("The underlying connection was closed") || ex.Message.Contains("The operation has timed out"))
                 {
                     error = "Greška:Greška u komunikaciji sa sustavom.\nPonovo uspostavite VPN konekciju.";
-                    DisconnectVPN(out error);
+                    DisconnectVPN(out string errorVPN);
                     return ReturnValue.ERROR_INFO;
                 }
                 else if (ex.InnerException.Message.Contains("Could not create SSL/TLS secure channel"))
@@ -2300,7 +2300,7 @@ namespace HCWebService
                 }
             }
             if (error == "Greška:Komunikacija sa sustavom je prekinuta.\nPonovo uspostavite VPN konekciju.\nPrijavite se ponovo na sustav CEZIH.")
-                DisconnectVPN(out error);
+                DisconnectVPN(out string errorVPN);
             return ReturnValue.ERROR_CRITICAL;
         }
         #endregion

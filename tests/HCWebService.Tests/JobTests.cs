@@ -101,6 +101,10 @@ namespace HCWebService.Tests
 			Assert.StartsWith("Greška:Kartica u čitaču je promijenjena.", error);
 			Assert.False(com.VPNConnected());
 			Connect();
+			response = Soap("HCInitParameters", "connStr", ConnStr, "mbo", "987654321", "pin", Pin);
+			Assert.Equal("-1", Text(response, "HCInitParametersResult"));
+			Assert.StartsWith("Greška:Kartica u čitaču je promijenjena.", Text(response, "error"));
+			Connect();
 
 			Assert.Equal(-1, com.HCInitParameters(ConnStr, Mbo, "4321", out error));
 			Assert.Equal("Greška:Pogrešan PIN.", error);
