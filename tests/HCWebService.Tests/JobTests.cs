@@ -206,17 +206,17 @@ namespace HCWebService.Tests
 			Assert.Equal("100001 RP-RESULT-1", Sql("SELECT Aid || ' ' || PrescriptionCode FROM G1PrescResult WHERE MessageId IS NOT NULL AND ResultId = '" + resultId + "'"));
 			XmlDocument answer = Logged(WebLog, "SendPrescriptionHRVResponse_" + resultId + ".xml");
 			Assert.Equal(new[] { "PRESC_RESULT_OK", "N02BE01", "2.00", "kom" }, new[] { "InformacijaOIzdavanjuLijeka", "SifraLijekaSupstance", "Kolicina", "Jedinica" }.Select(e => Texts(answer, e).Single()));
-			Assert.Equal(resultId, WaitFor("SELECT ResultId::text FROM G1Prescription WHERE SendResultStatus = 1 AND G1PrescriptionId = '" + id + "'"));
+			Assert.Equal(resultId, Acknowledged(id, "Result"));
 			Assert.Equal(resultId, Text(Soap("SendResult", "g1PrescriptionId", id, "comment", "", "answer", "presc_result_ok", "atc", "N02BE01", "qty", 2), "SendResultResult"));
-			WaitFor("SELECT ReportId FROM G1Prescription WHERE SendReportStatus = 1 AND G1PrescriptionId = '" + id + "'");
+			Acknowledged(id, "Report");
 
 			IntegrationComponent com = ComInit();
 			id = Prescription("RP-RESULT-2");
 			resultId = com.SendResult(id, "", "presc_result_ok", "N02BE01", 1);
 			Assert.Equal("RP-RESULT-2", WaitFor("SELECT PrescriptionCode FROM G1PrescResult WHERE MessageId IS NOT NULL AND ResultId = '" + resultId + "'"));
-			Assert.Equal(resultId, WaitFor("SELECT ResultId::text FROM G1Prescription WHERE SendResultStatus = 1 AND G1PrescriptionId = '" + id + "'"));
+			Assert.Equal(resultId, Acknowledged(id, "Result"));
 			Assert.Equal(resultId, com.SendResult(id, "", "presc_result_ok", "N02BE01", 1));
-			WaitFor("SELECT ReportId FROM G1Prescription WHERE SendReportStatus = 1 AND G1PrescriptionId = '" + id + "'");
+			Acknowledged(id, "Report");
 		}
 
 		// The report goes once the answer is acknowledged, with what the pharmacy charged; CEZIH's response through the event.
@@ -228,7 +228,7 @@ namespace HCWebService.Tests
 			object[] report = { "g1PrescriptionId", id, "prescType", "HZZO", "comment", "", "hzzoPrice", 20, "addPayment", 5, "hzzoPointAmount", 1, "hzzoDebit", 14 };
 			Assert.Equal("", Text(Soap("SendReport", report), "SendReportResult"));
 			Soap("SendResult", "g1PrescriptionId", id, "comment", "", "answer", "presc_result_ok", "atc", "N02BE01", "qty", 2);
-			string reportId = WaitFor("SELECT ReportId::text FROM G1Prescription WHERE SendReportStatus = 1 AND G1PrescriptionId = '" + id + "'").ToString();
+			string reportId = Acknowledged(id, "Report");
 			Assert.Equal(reportId, Text(Soap("SendReport", report), "SendReportResult"));
 			Assert.Equal("atcAppAck", Sql("SELECT AckCode FROM G1PrescReport WHERE MessageId IS NOT NULL AND ReportId = '" + reportId + "'"));
 			XmlDocument xml = Logged(WebLog, "Report_" + reportId + ".xml");
@@ -239,7 +239,7 @@ namespace HCWebService.Tests
 			id = Prescription("RP-REPORT-2");
 			Assert.Equal("", com.SendReport(id, "HZZO", "", 20, 5, 1, 14));
 			com.SendResult(id, "", "presc_result_ok", "N02BE01", 1);
-			reportId = WaitFor("SELECT ReportId::text FROM G1Prescription WHERE SendReportStatus = 1 AND G1PrescriptionId = '" + id + "'").ToString();
+			reportId = Acknowledged(id, "Report");
 			Assert.Equal(reportId, com.SendReport(id, "HZZO", "", 20, 5, 1, 14));
 			Assert.Equal("atcAppAck", Sql("SELECT AckCode FROM G1PrescReport WHERE MessageId IS NOT NULL AND ReportId = '" + reportId + "'"));
 		}
@@ -252,7 +252,7 @@ namespace HCWebService.Tests
 			Assert.Equal("Za recept nije primljen \"rezultat odgovora na recept\" od sustava Cezih. Brisanje nije moguće.",
 				Text(Soap("CancelPresc", "g1PrescriptionId", id, "docType", 0), "CancelPrescResult"));
 			Soap("SendResult", "g1PrescriptionId", id, "comment", "", "answer", "presc_result_ok", "atc", "N02BE01", "qty", 2);
-			WaitFor("SELECT ResultId FROM G1Prescription WHERE SendResultStatus = 1 AND G1PrescriptionId = '" + id + "'");
+			Acknowledged(id, "Result");
 			string cancelId = Text(Soap("CancelPresc", "g1PrescriptionId", id, "docType", 0), "CancelPrescResult");
 			Assert.Equal("atcAppAck", WaitFor("SELECT AckCode FROM G1PrescCancel WHERE MessageId IS NOT NULL AND DocType = 0 AND CancelId = '" + cancelId + "'"));
 			Assert.Equal("OdgovorNaReceptHRV", Texts(Logged(WebLog, "Cancel_" + cancelId + ".xml"), "TipPoruke").Single());
@@ -265,7 +265,7 @@ namespace HCWebService.Tests
 			id = Prescription("RP-STORNO-2");
 			Assert.Equal("Za recept nije primljen \"odgovor na report\" od sustava Cezih. Brisanje nije moguće.", com.CancelPresc(id, 1));
 			com.SendResult(id, "", "presc_result_ok", "N02BE01", 1);
-			WaitFor("SELECT ReportId FROM G1Prescription WHERE SendReportStatus = 1 AND G1PrescriptionId = '" + id + "'");
+			Acknowledged(id, "Report");
 			cancelId = com.CancelPresc(id, 1);
 			Assert.Equal("atcAppAck", WaitFor("SELECT AckCode FROM G1PrescCancel WHERE MessageId IS NOT NULL AND DocType = 1 AND CancelId = '" + cancelId + "'"));
 			XmlDocument storno = Logged(AppDomain.CurrentDomain.BaseDirectory, "Cancel_" + cancelId + ".xml");

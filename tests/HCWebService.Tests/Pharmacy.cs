@@ -93,6 +93,12 @@ namespace HCWebService.Tests
 				"'Ivo', 'Ivić', 'D-1', 'F-1', 'HZZO', '', 20, 5, 1, 14) RETURNING G1PrescriptionId").ToString();
 		}
 
+		// CEZIH's acknowledgement of the answer (or report), saved through the agent's event: the answer's (report's) id.
+		protected static string Acknowledged(string g1PrescriptionId, string kind)
+		{
+			return WaitFor("SELECT " + kind + "Id::text FROM G1Prescription WHERE Send" + kind + "Status = 1 AND G1PrescriptionId = '" + g1PrescriptionId + "'").ToString();
+		}
+
 		protected static object WaitFor(string sql)
 		{
 			for (int i = 0; i < 100; i++)
