@@ -47,7 +47,10 @@ MONO_IOMAP=all setsid fastcgi-mono-server4 /applications=/:"$root/web",/osiginfo
 # HZZO at the address the code names (https://servis.hzzo-net.hr/osiginfo-2 and :8446): this machine, over TLS
 grep -q " servis.hzzo-net.hr$" /etc/hosts || echo "127.0.0.1 servis.hzzo-net.hr" >>/etc/hosts
 [ -f "$run/nginx/hzzo.crt" ] || openssl req -x509 -newkey rsa:2048 -nodes -keyout "$run/nginx/hzzo.key" -out "$run/nginx/hzzo.crt" \
-	-days 3650 -subj "/CN=servis.hzzo-net.hr" 2>/dev/null
+	-days 3650 -subj "/CN=servis.hzzo-net.hr" -addext "subjectAltName=DNS:servis.hzzo-net.hr" 2>/dev/null
+# the code checks HZZO's server certificate: Mono trusts this one (~/.config/.mono/new-certs/Trust/<subject hash>.0)
+mkdir -p "$HOME/.config/.mono/new-certs/Trust"
+cp "$run/nginx/hzzo.crt" "$HOME/.config/.mono/new-certs/Trust/$(openssl x509 -noout -subject_hash -in "$run/nginx/hzzo.crt").0"
 cat >"$run/nginx/nginx.conf" <<CONF
 pid $run/nginx/nginx.pid;
 error_log $run/nginx/error.log;

@@ -718,7 +718,7 @@ namespace HCWebService
 
                 SqlMethods.LogPatientPolicyStatusRequest(_dbConnStr, policyStatusId, mbo, patientCode);
 
-                ServicePointManager.ServerCertificateValidationCallback = (sender1, cert, chain, sslError) => { return true; };
+                ServicePointManager.ServerCertificateValidationCallback = (sender1, cert, chain, sslError) => { return sslError == System.Net.Security.SslPolicyErrors.None; };
 
                 hzzoWebService.osigInfoForPharmacyResponseOsigInfoForPharmacyOutput outOsigInfo = new hzzoWebService.osigInfoForPharmacyResponseOsigInfoForPharmacyOutput();
                 if (_hzzoWebServiceUrl == string.Empty) _hzzoWebServiceUrl = "https://servis.hzzo-net.hr/osiginfo-2";
@@ -1466,7 +1466,7 @@ namespace HCWebService
             catch (Exception ex)
             {
                 log.Fatal(ex.Message, ex.InnerException);
-                return error;
+                return "Greška:" + ex.ToString();
             }
             finally
             {
@@ -1659,7 +1659,7 @@ namespace HCWebService
             catch (Exception ex)
             {
                 log.Fatal(ex.Message, ex.InnerException);
-                return error;
+                return "Greška:" + ex.ToString();
             }
             finally
             {
@@ -1865,7 +1865,7 @@ namespace HCWebService
             catch (Exception ex)
             {
                 log.Fatal(ex.Message, ex.InnerException);
-                return error;
+                return "Greška:" + ex.ToString();
             }
             finally
             {
@@ -2199,6 +2199,7 @@ namespace HCWebService
                 catch (WaitHandleCannotBeOpenedException)
                 {
                     log.Info("Named event does not exist.");
+                    return false;
                 }
                 catch (UnauthorizedAccessException ex)
                 {
@@ -2553,7 +2554,7 @@ namespace HCWebService
 
                 SqlMethods.LogPatientPolicyStatusRequest(_dbConnStr, policyStatusId, mbo, patientCode);
 
-                ServicePointManager.ServerCertificateValidationCallback = (sender1, cert, chain, sslError) => { return true; };
+                ServicePointManager.ServerCertificateValidationCallback = (sender1, cert, chain, sslError) => { return sslError == System.Net.Security.SslPolicyErrors.None; };
 
                 hzzoWebService.osigInfoForPharmacyResponseOsigInfoForPharmacyOutput outOsigInfo = new hzzoWebService.osigInfoForPharmacyResponseOsigInfoForPharmacyOutput();
                 if (_hzzoWebServiceUrl == string.Empty) _hzzoWebServiceUrl = "https://servis.hzzo-net.hr:8446/osiginfo-2";

@@ -139,6 +139,10 @@ namespace HCWebService
                         return false;
                     }
                 }
+                else
+                {
+                    return false;
+                }
             }
             catch (Exception ex)
             {

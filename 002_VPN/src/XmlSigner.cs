@@ -70,15 +70,15 @@ namespace com.calvalin.security
         {
             try
             {
-                int val = 0;
+                System.Numerics.BigInteger val = 0;
                 hexstr = hexstr.ToUpper();
                 char[] hexvalues = hexstr.ToCharArray();
                 for (int i = hexvalues.Length - 1; i >= 0; --i)
                 {
                     if (hexvalues[i] >= '0' && hexvalues[i] <= '9')
-                        val += (int)(hexvalues[i] - '0') * (int)Math.Pow((double)16, (double)(hexvalues.Length - 1 - i));
+                        val += (int)(hexvalues[i] - '0') * System.Numerics.BigInteger.Pow(16, hexvalues.Length - 1 - i);
                     else if (hexvalues[i] >= 'A' && hexvalues[i] <= 'F')
-                        val += (int)(hexvalues[i] - 'A' + 10) * (int)Math.Pow((double)16, (double)(hexvalues.Length - 1 - i));
+                        val += (int)(hexvalues[i] - 'A' + 10) * System.Numerics.BigInteger.Pow(16, hexvalues.Length - 1 - i);
                     else
                         throw (new Exception("This is not hexadecimal value."));
                 }

@@ -9,7 +9,7 @@ mbo=${CARD_MBO:-123456789}
 name=${CARD_NAME:-Ana Kovač}
 openssl req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.crt -days 3650 -subj "/C=HR/O=HZZO/CN=CEZIH Test CA cezih" 2>/dev/null
 openssl req -new -newkey rsa:2048 -nodes -keyout card.key -out card.csr -utf8 -subj "/C=HR/CN=$name cezih/serialNumber=$mbo" 2>/dev/null
-openssl x509 -req -in card.csr -CA ca.crt -CAkey ca.key -set_serial 1715004 -days 3650 -out card.crt 2>/dev/null
+openssl x509 -req -in card.csr -CA ca.crt -CAkey ca.key -set_serial 0x5A1B2C3D4E5F60718293A4B5C6D7E8F9 -days 3650 -out card.crt 2>/dev/null
 openssl pkcs12 -export -inkey card.key -in card.crt -out card.p12 -passout pass: -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1
 trust=$HOME/.config/.mono/new-certs/Trust
 mkdir -p "$trust"

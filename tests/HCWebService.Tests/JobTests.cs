@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using Xunit;
@@ -173,7 +175,11 @@ namespace HCWebService.Tests
 
 			CezihPrescription("RP-PATIENT-2", "300000002");
 			string requestId, error;
-			Assert.Equal(0, ComInit().GetPrescByPatient(Mbo, 1, "300000002", 1, out requestId, out error));
+			IntegrationComponent com = ComInit();
+			Assert.Equal(-1, com.GetPrescByPatient("987654321", 1, "300000002", 1, out requestId, out error));
+			Assert.StartsWith("Greška:Kartica u čitaču je promijenjena.", error);
+			Connect();
+			Assert.Equal(0, com.GetPrescByPatient(Mbo, 1, "300000002", 1, out requestId, out error));
 			Assert.Equal("RP-PATIENT-2", WaitFor("SELECT PrescriptionCode FROM G1Prescription WHERE RequestId = '" + requestId + "'"));
 		}
 
@@ -189,6 +195,10 @@ namespace HCWebService.Tests
 			IntegrationComponent com = ComInit();
 			id = Prescription("RP-TAKE-2");
 			string takeoverId, error;
+			com.DisconnectVPN();
+			Assert.Equal(1, com.TakeoverPresc(id, out takeoverId, out error));
+			Assert.Equal("Greška:Nije uspostavljena VPN konekcija.", error);
+			Connect();
 			Assert.Equal(0, com.TakeoverPresc(id, out takeoverId, out error));
 			Assert.Equal("atcAppAck", WaitFor("SELECT AckCode FROM G1PrescTakeover WHERE TakeoverId = '" + takeoverId + "'"));
 			Assert.Equal(1, WaitFor("SELECT TakeOverStatus FROM G1Prescription WHERE TakeOverStatus = 1 AND G1PrescriptionId = '" + id + "'"));
@@ -209,9 +219,23 @@ namespace HCWebService.Tests
 			Assert.Equal(resultId, Acknowledged(id, "Result"));
 			Assert.Equal(resultId, Text(Soap("SendResult", "g1PrescriptionId", id, "comment", "", "answer", "presc_result_ok", "atc", "N02BE01", "qty", 2), "SendResultResult"));
 			Acknowledged(id, "Report");
+			Assert.StartsWith("Greška:", Text(Soap("SendResult", "g1PrescriptionId", "RP-RESULT-1", "comment", "", "answer", "presc_result_ok", "atc", "N02BE01", "qty", 2), "SendResultResult"));
 
 			IntegrationComponent com = ComInit();
 			id = Prescription("RP-RESULT-2");
+			Assert.StartsWith("Greška:", com.SendResult("RP-RESULT-2", "", "presc_result_ok", "N02BE01", 1));
+			// the smart-card service stopped
+			Process.Start("bash", "-c 'pkill -x pcscd; while pgrep -x pcscd >/dev/null; do sleep 0.1; done'").WaitForExit();
+			try
+			{
+				Assert.Equal("Greška:Na računalu " + Dns.GetHostName() + " nije instaliran čitač smart kartica.", com.SendResult(id, "", "presc_result_ok", "N02BE01", 1));
+			}
+			finally
+			{
+				Process.Start("pcscd").WaitForExit();
+			}
+			string error;
+			for (int i = 0; i < 100 && !SmartCard.CheckCardReader("Virtual PCD 00 00", out error); i++) System.Threading.Thread.Sleep(100);
 			resultId = com.SendResult(id, "", "presc_result_ok", "N02BE01", 1);
 			Assert.Equal("RP-RESULT-2", WaitFor("SELECT PrescriptionCode FROM G1PrescResult WHERE MessageId IS NOT NULL AND ResultId = '" + resultId + "'"));
 			Assert.Equal(resultId, Acknowledged(id, "Result"));
@@ -226,7 +250,7 @@ namespace HCWebService.Tests
 			SoapInit();
 			string id = Prescription("RP-REPORT-1");
 			object[] report = { "g1PrescriptionId", id, "prescType", "HZZO", "comment", "", "hzzoPrice", 20, "addPayment", 5, "hzzoPointAmount", 1, "hzzoDebit", 14 };
-			Assert.Equal("", Text(Soap("SendReport", report), "SendReportResult"));
+			Assert.StartsWith("Greška:System.Exception: U tablici G1Prescription SendResultStatus: 0", Text(Soap("SendReport", report), "SendReportResult"));
 			Soap("SendResult", "g1PrescriptionId", id, "comment", "", "answer", "presc_result_ok", "atc", "N02BE01", "qty", 2);
 			string reportId = Acknowledged(id, "Report");
 			Assert.Equal(reportId, Text(Soap("SendReport", report), "SendReportResult"));
@@ -237,7 +261,7 @@ namespace HCWebService.Tests
 
 			IntegrationComponent com = ComInit();
 			id = Prescription("RP-REPORT-2");
-			Assert.Equal("", com.SendReport(id, "HZZO", "", 20, 5, 1, 14));
+			Assert.StartsWith("Greška:System.Exception: U tablici G1Prescription SendResultStatus: 0", com.SendReport(id, "HZZO", "", 20, 5, 1, 14));
 			com.SendResult(id, "", "presc_result_ok", "N02BE01", 1);
 			reportId = Acknowledged(id, "Report");
 			Assert.Equal(reportId, com.SendReport(id, "HZZO", "", 20, 5, 1, 14));
@@ -249,6 +273,7 @@ namespace HCWebService.Tests
 		{
 			SoapInit();
 			string id = Prescription("RP-STORNO-1");
+			Assert.StartsWith("Greška:", Text(Soap("CancelPresc", "g1PrescriptionId", "RP-STORNO-1", "docType", 0), "CancelPrescResult"));
 			Assert.Equal("Za recept nije primljen \"rezultat odgovora na recept\" od sustava Cezih. Brisanje nije moguće.",
 				Text(Soap("CancelPresc", "g1PrescriptionId", id, "docType", 0), "CancelPrescResult"));
 			Soap("SendResult", "g1PrescriptionId", id, "comment", "", "answer", "presc_result_ok", "atc", "N02BE01", "qty", 2);
@@ -263,6 +288,7 @@ namespace HCWebService.Tests
 
 			IntegrationComponent com = ComInit();
 			id = Prescription("RP-STORNO-2");
+			Assert.StartsWith("Greška:", com.CancelPresc("RP-STORNO-2", 1));
 			Assert.Equal("Za recept nije primljen \"odgovor na report\" od sustava Cezih. Brisanje nije moguće.", com.CancelPresc(id, 1));
 			com.SendResult(id, "", "presc_result_ok", "N02BE01", 1);
 			Acknowledged(id, "Report");

@@ -787,7 +787,6 @@ namespace HCAgentCom
 					Thread t = new Thread(new ParameterizedThreadStart(Thread_GetPatientPolicyStatus));
 					t.TrySetApartmentState(System.Threading.ApartmentState.MTA);
 					t.Start(pParams);
-					error = pParams.error;
 
 					// Dok se thread ne završi izvođenje
 					//-----------
@@ -796,6 +795,7 @@ namespace HCAgentCom
 					{
 						ts = t.ThreadState;
 					}
+					error = pParams.error;
 				}
 				catch (Exception e)
 				{
@@ -1462,9 +1462,9 @@ namespace HCAgentCom
 				}
 				finally
 				{
-					// u svakom slucaju vrati error iz thread-a u kojem je procesiran zahtjev
+					// vrati error iz thread-a u kojem je procesiran zahtjev, ako ga je postavio
 					//------------
-					error = pParams.error;
+					error = pParams.error ?? error;
 				}
 
 				return (int)pParams.retVal;
@@ -1786,9 +1786,9 @@ namespace HCAgentCom
 				}
 				finally
 				{
-					// u svakom slucaju vrati error iz thread-a u kojem je procesiran zahtjev
+					// vrati error iz thread-a u kojem je procesiran zahtjev, ako ga je postavio
 					//------------
-					error = pParams.error;
+					error = pParams.error ?? error;
 				}
 
 				return (int)pParams.retVal;
@@ -2055,7 +2055,7 @@ namespace HCAgentCom
 				catch (Exception e)
 				{
 					log.Fatal(e.Message, e.InnerException);
-					return error;
+					return "Greška:" + e.ToString();
 				}
 
 				return resultId.ToString();
@@ -2364,7 +2364,7 @@ namespace HCAgentCom
 				catch (Exception e)
 				{
 					log.Fatal(e.Message, e.InnerException);
-					return error;
+					return "Greška:" + e.ToString();
 				}
 
 				return reportId.ToString();
@@ -2675,7 +2675,7 @@ namespace HCAgentCom
 				catch (Exception e)
 				{
 					log.Fatal(e.Message, e.InnerException);
-					return error;
+					return "Greška:" + e.ToString();
 				}
 
 				return cancelId.ToString();
