@@ -2,7 +2,8 @@
 // this: the CA in the Root store, the card's certificate in CurrentUser My with its key (Mono's key store, under the container
 // that Mono looks up for a certificate), the key also under the container, provider type and key spec of the CSP, and the
 // certificate with the properties the CSP gives it (CERT_KEY_PROV_INFO, friendly name "Prezime, Ime, MBO") in the store that
-// stubs/crypt32 reads (~/.config/crypt32/My). The earlier registration goes first. register.sh makes the files it takes.
+// stubs/crypt32 reads (~/.config/crypt32/My). The earlier registration goes first. register.sh makes the files it takes, and
+// issues the card's key again when the store does not give the certificate back with its key (false).
 using System;
 using System.IO;
 using System.Security.Cryptography;
@@ -17,7 +18,7 @@ namespace VirtualCard
 		private const int ProviderType = 1; // PROV_RSA_FULL
 		private const int KeySpec = 1; // AT_KEYEXCHANGE
 
-		public static void Register(string p12, string caFile, string mbo, string name)
+		public static bool Register(string p12, string caFile, string mbo, string name)
 		{
 			X509Certificate2 card = new X509Certificate2(p12, string.Empty, X509KeyStorageFlags.Exportable);
 			X509Certificate2 ca = new X509Certificate2(caFile);
@@ -37,6 +38,15 @@ namespace VirtualCard
 			}
 			string container = MonoContainer(card);
 			Persist(container, key);
+			X509Store my = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+			my.Open(OpenFlags.ReadOnly);
+			bool keyFound = my.Certificates.Find(X509FindType.FindByThumbprint, card.Thumbprint, false)[0].HasPrivateKey;
+			my.Close();
+			if (!keyFound)
+			{
+				Console.WriteLine("Mono ne vraća ključ kartice iz spremišta.");
+				return false;
+			}
 
 			string crypt32 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "crypt32", "My");
 			if (Directory.Exists(crypt32)) Directory.Delete(crypt32, true);
@@ -47,6 +57,7 @@ namespace VirtualCard
 				"\nprovider=" + Provider + "\nprovtype=" + ProviderType + "\nkeyspec=" + KeySpec +
 				"\nfriendlyname=" + name.Substring(space + 1) + ", " + name.Substring(0, Math.Max(space, 0)) + ", " + mbo + "\n", new UTF8Encoding(false));
 			Console.WriteLine("Kartica registrirana: " + card.Subject);
+			return true;
 		}
 
 		// Mono keeps a certificate's private key under the upper-case hex of Mono.Security's X509Certificate.Hash.

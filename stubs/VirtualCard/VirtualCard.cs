@@ -21,7 +21,7 @@ namespace VirtualCard
 		{
 			if (args[0] == "register")
 			{
-				Registration.Register(args[1], args[2], args[3], args[4]);
+				Environment.ExitCode = Registration.Register(args[1], args[2], args[3], args[4]) ? 0 : 1;
 				return;
 			}
 			byte[] pin = Encoding.ASCII.GetBytes(args[0]);
