@@ -1,6 +1,6 @@
 <%@ WebService Language="C#" Class="Hzzo.osiginfo" %>
 // STAND-IN: HZZO's osiginfo web service (a server outside, which can't be had here). It answers osigInfoForPharmacy in the
-// contract of the project's proxy (002_VPN/src/Web References/hzzoWebService/Reference.cs) from its own data file, insured.xml:
+// contract of the project's proxy (HCWebService/Web References/hzzoWebService/Reference.cs) from its own data file, insured.xml:
 // the active basic (osnovno) policies and the supplementary (dopunsko) policy of an insured person (MBO). A person with no
 // active policy gets an answer with none; an MBO it doesn't know gets a SOAP fault.
 using System;
