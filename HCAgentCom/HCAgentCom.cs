@@ -3275,7 +3275,7 @@ namespace HCAgentCom
 			int GetPatientPolicyStatus(string mbo, string patientCode, int patientCodeType, int insuranceCompany, out string error);
 			int UpdatePatientPolicyStatus(string mbo, string patientCode, int patientCodeType, int insuranceCompany, out string error);
 			int GetPrescByPatient(string mbo, int cashRegister, string patientCode, int patientCodeType, out string requestId, out string error);
-			int TakeoverPresc(string g1PrescriptionId, out string xmlDoc, out string error);
+			int TakeoverPresc(string g1PrescriptionId, out string takeoverId, out string error);
 		}
 	}
 }

@@ -149,8 +149,8 @@ namespace com.calvalin.security
                 signedXml.ComputeSignature();
 
                 XmlDocument returnValue = new XmlDocument();
-                XmlElement e5 = signedXml.GetXml();
-                returnValue.InnerXml = (e5).OuterXml;
+                XmlElement signature = signedXml.GetXml();
+                returnValue.InnerXml = signature.OuterXml;
 
                 return returnValue;
             }

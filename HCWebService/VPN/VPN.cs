@@ -120,7 +120,7 @@ namespace HCWebService
             string searchString = "CertSubjectName";
             string text = string.Empty;
             string sCertSubject = string.Empty;
-            string sLocation = string.Empty;
+            string mbo = string.Empty;
             string sTemp = string.Empty;
             try
             {
@@ -148,9 +148,9 @@ namespace HCWebService
                     sTemp = sCertSubject.Substring(iLocation, iTxtLength - iLocation - (iTxtLength - iLength));
                     for (int iCount = 0; iCount < sTemp.Length; iCount++)
                     {
-                        if (iCount == sLocation.Length * 2)
+                        if (iCount == mbo.Length * 2)
                         {
-                            sLocation += sTemp.Substring(iCount, 1);
+                            mbo += sTemp.Substring(iCount, 1);
                         }
                     }
                 
@@ -160,7 +160,7 @@ namespace HCWebService
                 HCWebService.log.Fatal(ex.Message, ex.InnerException);
                 return "";
             }
-            return sLocation;
+            return mbo;
         }
         public static bool GetVPNConnectionByMBO(out string profile, out string error)
         {
