@@ -544,8 +544,7 @@ namespace HCAgentCom
 					
 					// Napravi login ljekarne
 					//----------
-					ReturnValue ret = ReturnValue.NONE;
-					ret = HCLogin(out error);
+					ReturnValue ret = HCLogin(out error);
 					if (ret != ReturnValue.NONE)
 					{
 						return (int)ret;
@@ -1056,8 +1055,7 @@ namespace HCAgentCom
 
 						// Pozovi servis
 						//--------------
-						object patCode = patientCode;
-						response = osiginfo.osigInfoForPharmacy((string)patCode);
+						response = osiginfo.osigInfoForPharmacy(patientCode);
 
 						// Kreiraj status osigurane osobe
 						SqlMethods.SaveInsuranceStatus(_dbConnStr, patientCode);
@@ -1075,7 +1073,7 @@ namespace HCAgentCom
 								// aktivno ako je jedno važeće osigiranje
 								if (osigOsnovno == string.Empty)
 								{
-									if (i == response.AktivnaPolicaOsnovno.Count<osigInfoForPharmacyResponseOsigInfoForPharmacyOutputAktivnaPolicaOsnovno>() - 1)
+									if (i == response.AktivnaPolicaOsnovno.Count() - 1)
 									{
 										log.Fatal("Broj osnovnog osiguranja je prazan: '" + response.AktivnaPolicaOsnovno[i].Broj + "'");
 									}
@@ -2033,7 +2031,7 @@ namespace HCAgentCom
 
 					// Kreiranje xml-a za prescription response
 					//-----------------
-					string xmlRequest = CreateXmlSendPrescriptionHRVResponse(resultId, g1PresciptionId, comment, (string)answer, atc, qty);
+					string xmlRequest = CreateXmlSendPrescriptionHRVResponse(resultId, g1PresciptionId, comment, answer, atc, qty);
 					if (xmlRequest.StartsWith("Greška"))
 					{
 						log.Fatal(xmlRequest);

@@ -287,7 +287,6 @@ namespace HCWebService
         public string GetHCAgentVersion()
         {
             string str = _hcagent.HCAVersion;
-            str = _hcagent.HCAVersion;
             str = str.Replace(".", ". ");
             return str;
         }
@@ -380,8 +379,7 @@ namespace HCWebService
                     if (!SetHCAgentParameters(out error)) return -1;
                     log.Info("SetHCAgentParameters done");
 
-                    ReturnValue ret = ReturnValue.NONE;
-                    ret = HCLogin(out error);
+                    ReturnValue ret = HCLogin(out error);
                     if (ret != ReturnValue.NONE) return (int)ret;
                     log.Info("HCLogin done");
 
@@ -727,8 +725,7 @@ namespace HCWebService
                     osi.Url = _hzzoWebServiceUrl;
                     osi.ClientCertificates.Add(x509);
                     osi.PreAuthenticate = true;
-                    object patientCodeObject = patientCode;
-                    outOsigInfo = osi.osigInfoForPharmacy(patientCodeObject);
+                    outOsigInfo = osi.osigInfoForPharmacy(patientCode);
                     SqlMethods.SaveInsuranceStatus(_dbConnStr, patientCode);
                     //Base (Osnovno) policy
                     policyActiveHealth = "Istekla";
@@ -2563,8 +2560,7 @@ namespace HCWebService
                     osi.Url = _hzzoWebServiceUrl;
                     osi.ClientCertificates.Add(x509);
                     osi.PreAuthenticate = true;
-                    object patientCodeObject = patientCode;
-                    outOsigInfo = osi.osigInfoForPharmacy(patientCodeObject);
+                    outOsigInfo = osi.osigInfoForPharmacy(patientCode);
                     SqlMethods.SaveInsuranceStatus(_dbConnStr, patientCode);
                     //Base (Osnovno) policy
                     policyActiveHealth = "Istekla";

@@ -122,7 +122,7 @@ namespace HCWebService
                 SmartcardErrorCode err = (SmartcardErrorCode)UnsafeNativeMethods.SCardEstablishContext(ScopeOption.System, IntPtr.Zero, IntPtr.Zero, ref ContextHandle);
                 error = "Greška:Na računalu " + System.Net.Dns.GetHostName() + " nije instaliran čitač smart kartica.";
 
-                if ((uint)err == (uint)SmartcardErrorCode.None && !ContextHandle.IsInvalid)
+                if (err == SmartcardErrorCode.None && !ContextHandle.IsInvalid)
                 {
                     int RSCardHandle = 0;
                     int RdwActiveProtocol = 0;

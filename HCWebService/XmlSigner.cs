@@ -76,9 +76,9 @@ namespace com.calvalin.security
                 for (int i = hexvalues.Length - 1; i >= 0; --i)
                 {
                     if (hexvalues[i] >= '0' && hexvalues[i] <= '9')
-                        val += (int)(hexvalues[i] - '0') * System.Numerics.BigInteger.Pow(16, hexvalues.Length - 1 - i);
+                        val += (hexvalues[i] - '0') * System.Numerics.BigInteger.Pow(16, hexvalues.Length - 1 - i);
                     else if (hexvalues[i] >= 'A' && hexvalues[i] <= 'F')
-                        val += (int)(hexvalues[i] - 'A' + 10) * System.Numerics.BigInteger.Pow(16, hexvalues.Length - 1 - i);
+                        val += (hexvalues[i] - 'A' + 10) * System.Numerics.BigInteger.Pow(16, hexvalues.Length - 1 - i);
                     else
                         throw (new Exception("This is not hexadecimal value."));
                 }
@@ -127,7 +127,7 @@ namespace com.calvalin.security
                 KeyInfo KeyInfo = new KeyInfo();
                 KeyInfoX509Data keyInfoData = new KeyInfoX509Data();
 
-                KeyInfo.AddClause(new RSAKeyValue((RSA)key));
+                KeyInfo.AddClause(new RSAKeyValue(key));
                 keyInfoData.AddCertificate(_certificate);
                 keyInfoData.AddIssuerSerial(_certificate.Issuer, HexToDecimal(_certificate.GetSerialNumberString()));
                 keyInfoData.AddSubjectName(_certificate.Subject);
