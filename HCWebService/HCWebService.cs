@@ -334,9 +334,9 @@ namespace HCWebService
                 }
                 _dbConnStr = connStr;
 
-                if (!InitSqlParameters(mbo, out error)) return 1;
+                if (!InitSqlParameters(mbo, out error)) return (int)ReturnValue.ERROR_INFO;
                 log.Info("SQL parametri inicijalizirani");
-                if (!CheckDefaults(out error)) return 1;
+                if (!CheckDefaults(out error)) return (int)ReturnValue.ERROR_INFO;
                 log.Info("CheckDefaults done");
                 string card = CheckMBOFromSmartCard();
                 if (mbo != card || card == string.Empty)
@@ -346,7 +346,7 @@ namespace HCWebService
                     error = "Greška:Kartica u čitaču je promijenjena.\nProvjerite karticu u čitaču.\nPonovo se prijavite na sustav CEZIH.";
                     log.Fatal(error);
                     DisconnectVPN(out string errorVPN);
-                    return -1;
+                    return (int)ReturnValue.ERROR_CRITICAL;
                 }
                 log.Info("CheckMBOFromSmartCard done");
                 log.Info("MBOCard: " + card);
@@ -357,10 +357,10 @@ namespace HCWebService
                     if (error != string.Empty)
                     {
                         log.Info(error);
-                        return -1;
+                        return (int)ReturnValue.ERROR_CRITICAL;
                     }
                     log.Info("--------------------");
-                    return 0;
+                    return (int)ReturnValue.NONE;
                 }
                 else
                 {
@@ -368,15 +368,15 @@ namespace HCWebService
                     if (error != string.Empty)
                     {
                         log.Info(error);
-                        return -1;
+                        return (int)ReturnValue.ERROR_CRITICAL;
                     }
                     log.Info("CheckCardPin done");
 
 
                     log.Info("HZZO USER CODE From DB: '" + _hzzoUserCode + "'");
-                    if (!SetProviders(mbo, pin, out error)) return -1;
+                    if (!SetProviders(mbo, pin, out error)) return (int)ReturnValue.ERROR_CRITICAL;
                     log.Info("SetProviders done");
-                    if (!SetHCAgentParameters(out error)) return -1;
+                    if (!SetHCAgentParameters(out error)) return (int)ReturnValue.ERROR_CRITICAL;
                     log.Info("SetHCAgentParameters done");
 
                     ReturnValue ret = HCLogin(out error);
@@ -386,14 +386,14 @@ namespace HCWebService
                     log.Info("--------------------");
                     _mbo = mbo;
                     _pin = pin;
-                    return 0;
+                    return (int)ReturnValue.NONE;
                 }
             }
             catch (Exception ex)
             {
                 log.Fatal(ex.Message, ex.InnerException);
                 error = "Greška:" + ex.ToString();
-                return 1;
+                return (int)ReturnValue.ERROR_INFO;
             }
         }
         #endregion
@@ -572,7 +572,7 @@ namespace HCWebService
                 if (!CheckDefaults(out error))
                 {
                     log.Info(error);
-                    return 1;
+                    return (int)ReturnValue.ERROR_INFO;
                 }
                 //TEST or prod - smart card is changed
                 if (_mbo != mbo || _mbo == string.Empty)
@@ -581,17 +581,17 @@ namespace HCWebService
                     log.Fatal("MBO From Client: " + mbo);
                     error = "Greška:Kartica je promijenjena.\nProvjerite karticu u čitaču.\nPonovo se prijavite na sustav CEZIH.";
                     log.Fatal(error);
-                    return -1;
+                    return (int)ReturnValue.ERROR_CRITICAL;
                 }
 
-                if (SqlMethods.IsVerificationDateToday(_dbConnStr, patientCode)) return 0;
+                if (SqlMethods.IsVerificationDateToday(_dbConnStr, patientCode)) return (int)ReturnValue.NONE;
 
                 if (SqlMethods.GetPatientPolicyStatusFromHzzoWebService(_dbConnStr, out error))
                 {
                     return UpdatePatientPolicyStatusHzzo(patientCode, out error);
                 }
 
-                if (!CreateXmlGetHealthInsuranceStatus(policyStatusId, patientCode, patientCodeType, insuranceCompany, out xmlFile, out error)) return 1;
+                if (!CreateXmlGetHealthInsuranceStatus(policyStatusId, patientCode, patientCodeType, insuranceCompany, out xmlFile, out error)) return (int)ReturnValue.ERROR_INFO;
                 dtSendRequestStart = DateTime.Now; //db
                 string healthMessageId = string.Empty;
                 try
@@ -634,14 +634,14 @@ namespace HCWebService
             {
                 log.Fatal(ex.Message, ex.InnerException);
                 HandleExceptions("GetPatientPolicyStatus: ", ex, out error);
-                return 1;
+                return (int)ReturnValue.ERROR_INFO;
             }
             finally
             {
                 dtEnd = DateTime.Now; //db
                 SqlMethods.LogTime("GetPatientPolicyStatus", dtStart, dtEnd, dtSendRequestStart, dtSendRequestEnd); //db
             }
-            return 0;
+            return (int)ReturnValue.NONE;
         }
         [WebMethod]
         public int GetPatientPolicyStatusHzzo(string patientCode, out string error)
@@ -673,7 +673,7 @@ namespace HCWebService
                     error = "Nije definirana Internet adresa za HZZO WebService.";
                     log.Fatal(error);
 
-                    return -1;
+                    return (int)ReturnValue.ERROR_CRITICAL;
                 }
 
                 mbo = "1.1.1.1-" + _aid + "_" + Guid.NewGuid().ToString();
@@ -785,7 +785,7 @@ namespace HCWebService
                 policyActiveHealth = "Nepoznato";
                 SqlMethods.SaveHealthInsurance(_dbConnStr, patientCode, string.Empty, policyActiveHealth);
                 SqlMethods.SaveHealthAddIns(_dbConnStr, patientCode, string.Empty, policyActiveHealth);
-                return 1;
+                return (int)ReturnValue.ERROR_INFO;
             }
             finally
             {
@@ -793,7 +793,7 @@ namespace HCWebService
                 SqlMethods.LogTime("UpdatePatientPolicyStatusHzzo", dtStart, dtEnd, dtSendRequestStart, dtSendRequestEnd); //db
                 SqlMethods.LogPatientPolicyStatusResponse(_dbConnStr, policyStatusId, mbo, error);
             }
-            return 0;
+            return (int)ReturnValue.NONE;
         }
 
         private void _hzzoWebService_OnOsigInfoForPharmacyCompleted(object sender, EventArgs e)
@@ -833,7 +833,7 @@ namespace HCWebService
                 if (!CheckDefaults(out error))
                 {
                     log.Info(error);
-                    return 1;
+                    return (int)ReturnValue.ERROR_INFO;
                 }
                 //TEST or prod - smart card is changed
                 if (_mbo != mbo || _mbo == string.Empty)
@@ -842,17 +842,17 @@ namespace HCWebService
                     log.Fatal("MBO From Client: " + mbo);
                     error = "Greška:Kartica je promijenjena.\nProvjerite karticu u čitaču.\nPonovo se prijavite na sustav CEZIH.";
                     log.Fatal(error);
-                    return -1;
+                    return (int)ReturnValue.ERROR_CRITICAL;
                 }
 
-                if (SqlMethods.IsVerificationDateToday(_dbConnStr, patientCode)) return 0;
+                if (SqlMethods.IsVerificationDateToday(_dbConnStr, patientCode)) return (int)ReturnValue.NONE;
 
                 if (SqlMethods.GetPatientPolicyStatusFromHzzoWebService(_dbConnStr, out error))
                 {
                     return UpdatePatientPolicyStatusHzzo(patientCode, out error);
                 }
 
-                if (!CreateXmlGetHealthInsuranceStatus(policyStatusId, patientCode, patientCodeType, insuranceCompany, out xmlFile, out error)) return 1;
+                if (!CreateXmlGetHealthInsuranceStatus(policyStatusId, patientCode, patientCodeType, insuranceCompany, out xmlFile, out error)) return (int)ReturnValue.ERROR_INFO;
                 dtSendRequestStart = DateTime.Now; //db
                 //Send request for insurance status 
                 string healthMessageId = string.Empty;
@@ -895,14 +895,14 @@ namespace HCWebService
             {
                 log.Fatal(ex.Message, ex.InnerException);
                 HandleExceptions("UpdatePatientPolicyStatus: ", ex, out error);
-                return 1;
+                return (int)ReturnValue.ERROR_INFO;
             }
             finally
             {
                 dtEnd = DateTime.Now; //db
                 SqlMethods.LogTime("UpdatePatientPolicyStatus", dtStart, dtEnd, dtSendRequestStart, dtSendRequestEnd); //db
             }
-            return 0;
+            return (int)ReturnValue.NONE;
         }
 
         private bool CreateXmlGetHealthInsuranceStatus(Guid policyStatusId, string patientCode, int patientCodeType, int insuranceCompany, out string xmlDoc, out string error) 
@@ -1065,7 +1065,7 @@ namespace HCWebService
                 if (!CheckDefaults(out error))
                 {
                     log.Info(error);
-                    return 1;
+                    return (int)ReturnValue.ERROR_INFO;
                 }
                 if (_mbo != mbo || _mbo == string.Empty)
                 {
@@ -1074,10 +1074,10 @@ namespace HCWebService
                     error = "Greška:Kartica u čitaču je promijenjena.\nProvjerite karticu u čitaču.\nPonovo se prijavite na sustav CEZIH.";
                     log.Fatal(error);
                     DisconnectVPN(out string errorVPN);
-                    return -1;
+                    return (int)ReturnValue.ERROR_CRITICAL;
                 }
                 requestId = useRetrievePrescriptionId.ToString();
-                if (!CreateXmlSendRetrievePrescriptionHRV(useRetrievePrescriptionId, patientCodeType, patientCode, out xmlFile, out error)) return 1;
+                if (!CreateXmlSendRetrievePrescriptionHRV(useRetrievePrescriptionId, patientCodeType, patientCode, out xmlFile, out error)) return (int)ReturnValue.ERROR_INFO;
                 SqlMethods.SaveSendRetrievePrescriptionHRV(_dbConnStr, useRetrievePrescriptionId, cashRegister, patientCode, patientCodeType);
 
                 com.calvalin.healthcare.IRetrievePrescriptionHRVRequestResult retrievePrescriptionHRVRequestResult = null;
@@ -1131,16 +1131,16 @@ namespace HCWebService
                         string errorVPN = string.Empty;
                         VPN.DisconnectVPN(out errorVPN);
                         error = "Greška:Sustav cezih nije dostupan. Ponovo uspostavite VPN konekciju.";
-                        return 1;
+                        return (int)ReturnValue.ERROR_INFO;
                     }
 
 
-                    return 0;
+                    return (int)ReturnValue.NONE;
                 }
                 if (retrievePrescriptionHRVRequestResult.ResultPayload.Contains("true"))
                 {
                     error = SaveToSqlListRequestByPatientPrescriptionHRV(useRetrievePrescriptionId, retrievePrescriptionHRVRequestResult.PrescriptionsInfo);
-                    if (error.StartsWith("Greška:")) return 1;
+                    if (error.StartsWith("Greška:")) return (int)ReturnValue.ERROR_INFO;
                 }
             }
             catch (Exception ex)
@@ -1153,7 +1153,7 @@ namespace HCWebService
                 dtEnd = DateTime.Now; //db
                 SqlMethods.LogTime("GetPrescByPatient", dtStart, dtEnd, dtSendRequestStart, dtSendRequestEnd); //db
             }
-            return 0;
+            return (int)ReturnValue.NONE;
         }
 
 
@@ -2469,7 +2469,7 @@ namespace HCWebService
                 if (_dbConnStr == string.Empty) _dbConnStr = @"Data Source=TEST\SQLEXPRESS;Initial Catalog = EW_490_Zadar_2011;User Id=sa;Password=<password>";
                 _hzzoWebServiceUrl = "https://servis.hzzo-net.hr/osiginfo-2";
                 UpdatePatientPolicyStatusHzzo(patientCode, out error);
-                return 0;
+                return (int)ReturnValue.NONE;
             }
             catch (Exception ex)
             {
@@ -2478,7 +2478,7 @@ namespace HCWebService
                 string err1 = string.Empty;
                 HandleExceptions("UpdatePatientPolicyStatus: ", ex, out err1);
 
-                return 1;
+                return (int)ReturnValue.ERROR_INFO;
             }
             finally
             {
@@ -2616,7 +2616,7 @@ namespace HCWebService
                 error = ex.Message;
                 string err1 = string.Empty;
                 HandleExceptions("UpdatePatientPolicyStatusHzzo: ", ex, out err1);
-                return 1;
+                return (int)ReturnValue.ERROR_INFO;
             }
             finally
             {
@@ -2624,7 +2624,7 @@ namespace HCWebService
                 SqlMethods.LogTime("UpdatePatientPolicyStatusHzzo", dtStart, dtEnd, dtSendRequestStart, dtSendRequestEnd); //db
                 SqlMethods.LogPatientPolicyStatusResponse(_dbConnStr, policyStatusId, mbo, error);
             }
-            return 0;
+            return (int)ReturnValue.NONE;
         }
         #endregion
     }
