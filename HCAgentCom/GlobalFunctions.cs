@@ -188,7 +188,7 @@ namespace HCAgentCom
             System.DateTime datumSystemMillis = new System.DateTime(1970, 1, 1);
             System.DateTime datumNow = DateTime.Now;
 
-            System.TimeSpan timeSpan = datumNow.Subtract(datumSystemMillis);
+            System.TimeSpan timeSpan = datumNow.ToUniversalTime().Subtract(datumSystemMillis);
 
             long time = (long)timeSpan.TotalMilliseconds;
 

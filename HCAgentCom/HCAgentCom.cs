@@ -373,7 +373,7 @@ namespace HCAgentCom
 				string version = "";
 				System.Version ver = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
 				version = ver.Major.ToString() + ". " +
-					      ver.MajorRevision.ToString() + ". " +
+					      ver.Minor.ToString() + ". " +
 					      ver.Build.ToString() + ". " +
 						  ver.Revision.ToString();
 				return version;
@@ -726,6 +726,7 @@ namespace HCAgentCom
 				catch (Exception exc)
 				{
 					log.Fatal(exc.Message, exc.InnerException);
+					error = "Greška:" + exc.ToString();
 					return false;
 				}
 
@@ -1025,6 +1026,7 @@ namespace HCAgentCom
 							}
 						}
 					}
+					store.Close();
 
 					SqlMethods.LogPatientPolicyStatusRequest(_dbConnStr, policyStatusId, healthMessageId, patientCode);
 					

@@ -14,7 +14,7 @@ export CEZIH_DATA=${CEZIH_DATA:-$run/cezih}
 mkdir -p "$run/nginx" "$CEZIH_DATA"
 
 need=()
-for p in mono-complete mono-fastcgi-server4 nginx-light postgresql pcscd libpcsclite1 vsmartcard-vpcd openssl gcc; do
+for p in mono-complete mono-fastcgi-server4 nginx-light postgresql pcscd libpcsclite1 vsmartcard-vpcd openssl gcc tzdata; do
 	dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
 done
 if [ ${#need[@]} -gt 0 ]; then

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using Xunit;
@@ -110,6 +111,21 @@ namespace HCWebService.Tests
 
 			Assert.Equal(-1, com.HCInitParameters(ConnStr, Mbo, "4321", out error));
 			Assert.Equal("Greška:Pogrešan PIN.", error);
+
+			// a first sign-in with a card whose friendly name is not "Prezime, Ime, MBO"
+			string prop = Directory.GetFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "crypt32", "My"), "*.prop").Single();
+			string props = File.ReadAllText(prop);
+			typeof(IntegrationComponent).GetField("_mbo", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, "");
+			File.WriteAllText(prop, props.Replace("friendlyname=Kovač, Ana, ", "friendlyname=Ana Kovač "));
+			try
+			{
+				Assert.Equal(-1, com.HCInitParameters(ConnStr, Mbo, Pin, out error));
+				Assert.StartsWith("Greška:", error);
+			}
+			finally
+			{
+				File.WriteAllText(prop, props);
+			}
 			Assert.Equal(0, com.HCInitParameters(ConnStr, Mbo, Pin, out error));
 			SoapInit();
 		}

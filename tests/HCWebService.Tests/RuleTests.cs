@@ -33,11 +33,23 @@ namespace HCWebService.Tests
 		[Fact]
 		public void UcaIdentifier()
 		{
-			string ucaid = GlobalFunctions.GetUCAID("1.2.3.4.100001");
-			Assert.Matches("^EDBO_100001[0-9A-F]{12}[0-9A-F]{8}$", ucaid);
-			double millis = (DateTime.Now - new DateTime(1970, 1, 1)).TotalMilliseconds;
-			Assert.InRange(long.Parse(ucaid.Substring(11, 12), NumberStyles.HexNumber), millis - 5000, millis);
-			Assert.Equal(DateTime.Now.DayOfYear, int.Parse(ucaid.Substring(23), NumberStyles.HexNumber));
+			// on a computer in Croatia's time zone: the milliseconds since the epoch are UTC's
+			string zone = Environment.GetEnvironmentVariable("TZ");
+			Environment.SetEnvironmentVariable("TZ", "Europe/Zagreb");
+			TimeZoneInfo.ClearCachedData();
+			try
+			{
+				string ucaid = GlobalFunctions.GetUCAID("1.2.3.4.100001");
+				Assert.Matches("^EDBO_100001[0-9A-F]{12}[0-9A-F]{8}$", ucaid);
+				double millis = (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds;
+				Assert.InRange(long.Parse(ucaid.Substring(11, 12), NumberStyles.HexNumber), millis - 5000, millis);
+				Assert.Equal(DateTime.Now.DayOfYear, int.Parse(ucaid.Substring(23), NumberStyles.HexNumber));
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("TZ", zone);
+				TimeZoneInfo.ClearCachedData();
+			}
 		}
 	}
 
