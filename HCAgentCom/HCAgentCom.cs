@@ -2992,7 +2992,7 @@ namespace HCAgentCom
 
 					string _storeName = _store.Name;
 					
-					count = _store.Certificates.Count;
+					count = _store.Certificates.Find(X509FindType.FindBySubjectName, "cezih", true).Count;
 
 					// Iteriraj
 					//---------

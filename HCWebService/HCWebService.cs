@@ -280,7 +280,7 @@ namespace HCWebService
         {
             string str = "";
             Version version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-            str = version.Major.ToString() + ". " + version.MajorRevision.ToString() + ". " + version.Build.ToString() + ". " + version.Revision.ToString();
+            str = version.Major.ToString() + ". " + version.Minor.ToString() + ". " + version.Build.ToString() + ". " + version.Revision.ToString();
             return str;
         }
         [WebMethod]
@@ -541,6 +541,7 @@ namespace HCWebService
             catch (Exception ex)
             {
                 log.Fatal(ex.Message, ex.InnerException);
+                error = "Greška:" + ex.ToString();
                 return false;
             }
             return true;
@@ -789,6 +790,7 @@ namespace HCWebService
             }
             finally
             {
+                if (userMyStore != null) userMyStore.Close();
                 dtEnd = DateTime.Now; //db
                 SqlMethods.LogTime("UpdatePatientPolicyStatusHzzo", dtStart, dtEnd, dtSendRequestStart, dtSendRequestEnd); //db
                 SqlMethods.LogPatientPolicyStatusResponse(_dbConnStr, policyStatusId, mbo, error);
@@ -2067,7 +2069,7 @@ namespace HCWebService
             {
                 userMyStore = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 userMyStore.Open(OpenFlags.ReadOnly);
-                count = userMyStore.Certificates.Count;
+                count = userMyStore.Certificates.Find(X509FindType.FindBySubjectName, "cezih", true).Count;
                 foreach (X509Certificate2 certificate in userMyStore.Certificates.Find(X509FindType.FindBySubjectName, "cezih", true))
                 {
                     count--;
@@ -2468,8 +2470,7 @@ namespace HCWebService
             {
                 if (_dbConnStr == string.Empty) _dbConnStr = @"Data Source=TEST\SQLEXPRESS;Initial Catalog = EW_490_Zadar_2011;User Id=sa;Password=<password>";
                 _hzzoWebServiceUrl = "https://servis.hzzo-net.hr/osiginfo-2";
-                UpdatePatientPolicyStatusHzzo(patientCode, out error);
-                return (int)ReturnValue.NONE;
+                return UpdatePatientPolicyStatusHzzo(patientCode, out error);
             }
             catch (Exception ex)
             {
@@ -2620,6 +2621,7 @@ namespace HCWebService
             }
             finally
             {
+                if (userMyStore != null) userMyStore.Close();
                 dtEnd = DateTime.Now; //db
                 SqlMethods.LogTime("UpdatePatientPolicyStatusHzzo", dtStart, dtEnd, dtSendRequestStart, dtSendRequestEnd); //db
                 SqlMethods.LogPatientPolicyStatusResponse(_dbConnStr, policyStatusId, mbo, error);

@@ -100,6 +100,10 @@ namespace HCWebService
                 HCWebService.log.Fatal(ex.Message, ex.InnerException);
                 poruka = "Greška:Nema instaliranih čitača smart kartica na računalu " + Dns.GetHostName() + ".";
             }
+            finally
+            {
+                ContextHandle.Dispose();
+            }
             return poruka;
         }
 
@@ -109,6 +113,7 @@ namespace HCWebService
             uint SCARD_PROTOCOL_T0 = 0x00000001;
             uint SCARD_PROTOCOL_T1 = 0x00000002;
             int disposition = 0;
+            SmartcardContextSafeHandle ContextHandle = new SmartcardContextSafeHandle();
 
             try
             {
@@ -118,7 +123,6 @@ namespace HCWebService
                     return false;
                 }
 
-                SmartcardContextSafeHandle ContextHandle = new SmartcardContextSafeHandle();
                 SmartcardErrorCode err = (SmartcardErrorCode)UnsafeNativeMethods.SCardEstablishContext(ScopeOption.System, IntPtr.Zero, IntPtr.Zero, ref ContextHandle);
                 error = "Greška:Na računalu " + System.Net.Dns.GetHostName() + " nije instaliran čitač smart kartica.";
 
@@ -149,6 +153,10 @@ namespace HCWebService
                 HCWebService.log.Fatal(ex.Message, ex.InnerException);
                 error = "Greška:" + ex.ToString();
                 return false;
+            }
+            finally
+            {
+                ContextHandle.Dispose();
             }
             return true;
         }

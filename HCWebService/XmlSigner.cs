@@ -100,6 +100,7 @@ namespace com.calvalin.security
         /// <returns>XmlDocument holding the signature element</returns>
         public XmlDocument SignXml(XmlDocument doc_, string part_)
         {
+            RSACryptoServiceProvider key = null;
             try
             {
                 CspParameters csp = new CspParameters();
@@ -112,7 +113,6 @@ namespace com.calvalin.security
                     pass.AppendChar(_pin.ToCharArray(i, 1)[0]);
                 csp.KeyPassword = pass;
                 
-                RSACryptoServiceProvider key = null;
                 try
                 {
                     key = new RSACryptoServiceProvider(csp);
@@ -159,6 +159,10 @@ namespace com.calvalin.security
                 string test = ex.ToString();
                 HCWebService.HCWebService.log.Fatal("Exception: " + ex.Message, ex.InnerException);
                 throw (new Exception("Error in XmlDigitalSignatureProviderExtImpl::SignXml.", ex));
+            }
+            finally
+            {
+                if (key != null) key.Dispose();
             }
        }
     }  

@@ -867,31 +867,36 @@ namespace HCWebService
             resultId = Guid.Empty;
             int resultStatus = 255;
 
-            using (SqlConnection dbConn = new SqlConnection(HCWebService._dbConnStr))
+            try
             {
-                dbConn.Open();
-
-                using (SqlCommand dbCommand = new SqlCommand("SELECT SendResultStatus, ISNULL(ResultId, '" + resultId + "') AS ResultId FROM G1Prescription WHERE G1PrescriptionId = @G1PrescriptionId", dbConn))
+                using (SqlConnection dbConn = new SqlConnection(HCWebService._dbConnStr))
                 {
-                    dbCommand.CommandType = CommandType.Text;
-                    dbCommand.Parameters.Add("@G1PrescriptionId", SqlDbType.NVarChar).Value = g1PrescriptionId ?? string.Empty;
+                    dbConn.Open();
 
-                    using (SqlDataReader dr = dbCommand.ExecuteReader())
+                    using (SqlCommand dbCommand = new SqlCommand("SELECT SendResultStatus, ISNULL(ResultId, '" + resultId + "') AS ResultId FROM G1Prescription WHERE G1PrescriptionId = @G1PrescriptionId", dbConn))
                     {
-                        if (dr.Read())
+                        dbCommand.CommandType = CommandType.Text;
+                        dbCommand.Parameters.Add("@G1PrescriptionId", SqlDbType.NVarChar).Value = g1PrescriptionId ?? string.Empty;
+
+                        using (SqlDataReader dr = dbCommand.ExecuteReader())
                         {
-                            resultStatus = dr.GetByte(dr.GetOrdinal("SendResultStatus"));
-                            resultId = dr.GetGuid(dr.GetOrdinal("ResultId"));
-                        }
-                        else
-                        {
-                            HCWebService.log.Fatal("Nije dohvaćen SendResultStatus za G1PrescriptionId: " + g1PrescriptionId);
+                            if (dr.Read())
+                            {
+                                resultStatus = dr.GetByte(dr.GetOrdinal("SendResultStatus"));
+                                resultId = dr.GetGuid(dr.GetOrdinal("ResultId"));
+                            }
+                            else
+                            {
+                                HCWebService.log.Fatal("Nije dohvaćen SendResultStatus za G1PrescriptionId: " + g1PrescriptionId);
+                            }
                         }
                     }
                 }
             }
-
-            GlobalFunctions.UndoImpersonation();
+            finally
+            {
+                GlobalFunctions.UndoImpersonation();
+            }
             return resultStatus;
         }
 
@@ -906,31 +911,36 @@ namespace HCWebService
             reportId = Guid.Empty;
             int reportStatus = 255;
 
-            using (SqlConnection dbConn = new SqlConnection(HCWebService._dbConnStr))
+            try
             {
-                dbConn.Open();
-
-                using (SqlCommand dbCommand = new SqlCommand("SELECT SendReportStatus, ISNULL(ReportId, '" + reportId + "') AS ReportId FROM G1Prescription WHERE G1PrescriptionId = @G1PrescriptionId", dbConn))
+                using (SqlConnection dbConn = new SqlConnection(HCWebService._dbConnStr))
                 {
-                    dbCommand.CommandType = CommandType.Text;
-                    dbCommand.Parameters.Add("@G1PrescriptionId", SqlDbType.NVarChar).Value = g1PrescriptionId ?? string.Empty;
+                    dbConn.Open();
 
-                    using (SqlDataReader dr = dbCommand.ExecuteReader())
+                    using (SqlCommand dbCommand = new SqlCommand("SELECT SendReportStatus, ISNULL(ReportId, '" + reportId + "') AS ReportId FROM G1Prescription WHERE G1PrescriptionId = @G1PrescriptionId", dbConn))
                     {
-                        if (dr.Read())
+                        dbCommand.CommandType = CommandType.Text;
+                        dbCommand.Parameters.Add("@G1PrescriptionId", SqlDbType.NVarChar).Value = g1PrescriptionId ?? string.Empty;
+
+                        using (SqlDataReader dr = dbCommand.ExecuteReader())
                         {
-                            reportStatus = dr.GetByte(dr.GetOrdinal("SendReportStatus"));
-                            reportId = dr.GetGuid(dr.GetOrdinal("ReportId"));
-                        }
-                        else
-                        {
-                            HCWebService.log.Fatal("Nije dohvaćen SendReportStatus za G1PrescriptionId: " + g1PrescriptionId);
+                            if (dr.Read())
+                            {
+                                reportStatus = dr.GetByte(dr.GetOrdinal("SendReportStatus"));
+                                reportId = dr.GetGuid(dr.GetOrdinal("ReportId"));
+                            }
+                            else
+                            {
+                                HCWebService.log.Fatal("Nije dohvaćen SendReportStatus za G1PrescriptionId: " + g1PrescriptionId);
+                            }
                         }
                     }
                 }
             }
-
-            GlobalFunctions.UndoImpersonation();
+            finally
+            {
+                GlobalFunctions.UndoImpersonation();
+            }
             return reportStatus;
         }
 
@@ -943,26 +953,31 @@ namespace HCWebService
             }
 
             string aidResultId = string.Empty;
-            using (SqlConnection dbConn = new SqlConnection(HCWebService._dbConnStr))
+            try
             {
-                dbConn.Open();
-
-                using (SqlCommand dbCommand = new SqlCommand("SELECT Aid, ResultId FROM G1PrescResult WHERE ResultId = '" + resultId.ToString() + "'", dbConn))
+                using (SqlConnection dbConn = new SqlConnection(HCWebService._dbConnStr))
                 {
-                    dbCommand.CommandType = CommandType.Text;
+                    dbConn.Open();
 
-                    using (SqlDataReader dr = dbCommand.ExecuteReader())
+                    using (SqlCommand dbCommand = new SqlCommand("SELECT Aid, ResultId FROM G1PrescResult WHERE ResultId = '" + resultId.ToString() + "'", dbConn))
                     {
-                        if (dr.Read())
+                        dbCommand.CommandType = CommandType.Text;
+
+                        using (SqlDataReader dr = dbCommand.ExecuteReader())
                         {
-                            string aid = dr.GetString(dr.GetOrdinal("Aid"));
-                            aidResultId = aid + dr.GetGuid(dr.GetOrdinal("ResultId")).ToString();
+                            if (dr.Read())
+                            {
+                                string aid = dr.GetString(dr.GetOrdinal("Aid"));
+                                aidResultId = aid + dr.GetGuid(dr.GetOrdinal("ResultId")).ToString();
+                            }
                         }
                     }
                 }
             }
-
-            GlobalFunctions.UndoImpersonation();
+            finally
+            {
+                GlobalFunctions.UndoImpersonation();
+            }
             return aidResultId;
         }
 

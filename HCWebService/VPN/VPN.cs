@@ -22,11 +22,11 @@ namespace HCWebService
         public static bool VPNConnected(out string error)
         {
             error = "Greška:Nije uspostavljena VPN konekcija.";
+            RegistryKey key = null;
             try
             {
-                RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Cisco Systems\\VPN Client\\AllAccess\\");
+                key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Cisco Systems\\VPN Client\\AllAccess\\");
                 string s = key.GetValue("TunnelEstablished").ToString();
-                key.Close();
                 if (s == "1") 
                 {   
 
@@ -40,6 +40,10 @@ namespace HCWebService
             {
                 HCWebService.log.Fatal(ex.Message, ex.InnerException);
                 return false;
+            }
+            finally
+            {
+                if (key != null) key.Close();
             }
             return false;
         }

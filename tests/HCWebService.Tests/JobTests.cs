@@ -32,6 +32,23 @@ namespace HCWebService.Tests
 			readers.LoadXml(Text(Soap("ListSmartCardReaders"), "ListSmartCardReadersResult"));
 			Assert.Equal(new[] { "Virtual PCD 00 00", "Virtual PCD 00 01" }, Texts(readers, "SmartCardReader"));
 			Assert.Equal(readers.InnerXml, new IntegrationComponent().ListSmartCardReaders());
+
+			// each list is logged, none over another
+			SoapInit();
+			string logged = Path.Combine(WebLog, "Log", "Xml", DateTime.Now.ToString("yyyy.MM.dd"));
+			int lists = Directory.CreateDirectory(logged).GetFiles("SmartCardReaders.xml*").Length;
+			for (int i = 0; i < 13; i++) Soap("ListSmartCardReaders");
+			Assert.Equal(lists + 13, Directory.GetFiles(logged, "SmartCardReaders.xml*").Length);
+
+			// the card's context (a connection to pcscd) is released after each list and check
+			int open = Directory.GetFiles("/proc/self/fd").Length;
+			string error;
+			for (int i = 0; i < 20; i++)
+			{
+				SmartCard.ListSmartCardReaders();
+				Assert.True(SmartCard.CheckCardReader("Virtual PCD 00 00", out error), error);
+			}
+			Assert.InRange(Directory.GetFiles("/proc/self/fd").Length, 0, open + 5);
 		}
 
 		[Fact]

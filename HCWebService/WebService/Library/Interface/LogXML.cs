@@ -44,7 +44,7 @@ namespace HCWebService
                             doc.Save(dtPath + xmlFileName);
                             return (error);
                         }
-                        while (File.Exists(dtPath + xmlFileName + "_" + c.ToString()) && c < 10)
+                        while (File.Exists(dtPath + xmlFileName + "_" + c.ToString()))
                         {
                             ++c;
                         }
